@@ -349,8 +349,8 @@ namespace CysaVik
 
             // The face in view when skipping counts as discovered, just as it would after the
             // tutorial. HashSet.Add returns false for a face seen before, so each face is queued
-            // only once. The None and PreloadStressReel faces are left out.
-            if (currentFace != Face.None && currentFace != Face.PreloadStressReel && discoveredFaces.Add(currentFace))
+            // only once. The None face is left out.
+            if (currentFace != Face.None && discoveredFaces.Add(currentFace))
             {
                 QueueFaceDiscovery(currentFace);
             }

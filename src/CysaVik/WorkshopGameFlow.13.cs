@@ -94,7 +94,7 @@ namespace CysaVik
             // ignored and plays no sound.
             if (settingsPopup == null || (state != FlowState.Menu && !isPaused)) return;
             settingsPopupOpen = !settingsPopupOpen;
-            PlayAudio(settingsPopupOpen ? WorkshopAudioCue.PopupOpen : WorkshopAudioCue.PopupClose);
+            PlayAudio(settingsPopupOpen ? WorkshopAudioCue.MenuOpen : WorkshopAudioCue.MenuClose);
             // Layout runs before activation so the popup never shows for a frame with a stale
             // size.
             UpdateSettingsPopupLayout();

@@ -378,7 +378,7 @@ namespace CysaVik
         private void UpdateCountdownDisplay()
         {
             if (pipScreen == null) return;
-            bool countdownHidden = state == FlowState.RulesSleep || state == FlowState.Waking;
+            bool countdownHidden = state == FlowState.Menu || state == FlowState.Waking;
             // The countdown rounds up and never goes below zero, so 0.2 s shows as 1. It is hidden
             // during the sleeping and waking states.
             pipScreen.SetCountdown(Mathf.CeilToInt(Mathf.Max(0f, timeRemaining)), !countdownHidden);

@@ -6,7 +6,6 @@ using UnityEngine.Rendering;
 using UnityEngine.Rendering.Universal;
 using UnityEngine.UI;
 using TMPro;
-using CysaVik.Puzzles;
 using Vesper;
 
 namespace CysaVik

@@ -287,7 +287,7 @@ public sealed partial class WorkshopGameFlow : MonoBehaviour
             string key = variant == 0 ? "IDLE_A" : variant == 1 ? "IDLE_B" : "IDLE_C";
         QueueDialogueCue(
             key,
-            variant == 1 ? PipPixelScreen.Mood.Off : PipPixelScreen.Mood.Neutral,
+            variant == 1 ? PipPixelScreen.Mood.Wink : variant == 0 ? PipPixelScreen.Mood.Curious : PipPixelScreen.Mood.Happy,
             10,
             0f);
         }
@@ -797,7 +797,7 @@ public sealed partial class WorkshopGameFlow : MonoBehaviour
             {
                 pipScreen.ShowFace(
                     reaction.mood,
-                    preserveIfOwner: true);
+                    speaking: true);
             }
             PlayPipChatter(reaction.key, reaction.duration);
             SetInputOwnership();
@@ -987,8 +987,8 @@ public sealed partial class WorkshopGameFlow : MonoBehaviour
             if (pipScreen != null && (calculator == null || !calculator.HasDisplayContent))
             {
                 pipScreen.ShowFace(
-                    failureStarted ? PipPixelScreen.Mood.Sad : PipPixelScreen.Mood.Neutral,
-                    preserveIfOwner: false);
+                    failureStarted ? PipPixelScreen.Mood.Sad : PipPixelScreen.Mood.Happy,
+                    speaking: false);
             }
             if (calculator != null)
             {
@@ -1027,7 +1027,7 @@ public sealed partial class WorkshopGameFlow : MonoBehaviour
 
         private void PauseGame()
         {
-            if (state == FlowState.Intro || state == FlowState.TimeExpired ||
+            if (state == FlowState.Waking || state == FlowState.TimeExpired ||
                 state == FlowState.Success || successStarted || failureStarted ||
                 isPaused)
             {

@@ -335,7 +335,7 @@ namespace CysaVik
                 Vector2 exitPosition = menuExitButtonRect.anchoredPosition;
                 // On the main menu with the popup open, the exit button drops from 358 to 288, 70
                 // pixels lower, making room for the popup.
-                exitPosition.y = settingsPopupOpen && state == GameState.MainMenu ? 288f : 358f;
+                exitPosition.y = settingsPopupOpen && state == FlowState.Menu ? 288f : 358f;
                 menuExitButtonRect.anchoredPosition = exitPosition;
                 menuExitButtonRect.sizeDelta = new Vector2(360f, ClockTimeScale);
             }

@@ -12,7 +12,7 @@ namespace CysaVik
         private void UpdatePaperFocusResponse(bool allowHoverCheck)
         {
             bool focused = mainCamera != null && writingPaper != null && state == FlowState.FaceFocused
-                && currentFace == StudyFace.Paper && !cameraTransition && !isPaused;
+                && currentFace == Face.Calculator && !cameraTransition && !isPaused;
             if (!focused)
             {
                 // Restores the field of view captured when zoom began, so leaving focus never
@@ -323,7 +323,7 @@ namespace CysaVik
                     Mathf.Min(Mathf.Max(0f, faceFocusDistance), Mathf.Max(0f, inspectionDistance)));
                 // The writing pad can reach beyond the bare cube core, so fit its bounds too and
                 // keep a small margin so the whole sheet stays in view.
-                if (currentFace == StudyFace.Paper && writingPaper != null)
+                if (currentFace == Face.Calculator && writingPaper != null)
                 {
                     List<Vector3> framingOffsets = new List<Vector3>(cubeCoreOffsets);
                     AppendFramingOffsets(writingPaper.transform, writingPaper.GetFramingLocalBounds(), framingOffsets);

@@ -94,8 +94,8 @@ namespace CysaVik
         private const float TutorialOutlineWidth = 0.24f;
         private const float TutorialPickupPulseMinimum = 0.42f;
         private const float TutorialPickupPulseMaximum = 0.7f;
-        private static readonly int TutorialOutlineColorProperty = Shader.PropertyToID(VesperPuzzleHighlighter.OutlineColorProperty);
-        private static readonly int TutorialOutlineWidthProperty = Shader.PropertyToID(VesperPuzzleHighlighter.OutlineWidthProperty);
+        private static readonly int TutorialOutlineColorProperty = Shader.PropertyToID("_OutlineColor");
+        private static readonly int TutorialOutlineWidthProperty = Shader.PropertyToID("_OutlineWidth");
         private const string TutorialOutlineKeyword = "OUTLINE_ON";
         private static readonly Color TutorialTextColor;
         private static readonly Color TutorialPickupFlashColor;
@@ -252,14 +252,11 @@ namespace CysaVik
         [Tooltip("Minimum locked box-center distance, capped by inspectionDistance and the practical held-distance limit. Zero fits automatically.")]
         [Min(0f)] public float faceFocusDistance;
 
-        private static readonly Face[] FaceOrder =
-        {
-            Face.Top, Face.Right, Face.Left, Face.Front, Face.Bottom, Face.Back
-        };
+        private static readonly Face[] FaceOrder;
 
         private static readonly Dictionary<string, string> DialogueTextMap;
 
-        private FlowState state = FlowState.Boot;
+        private FlowState state = FlowState.Menu;
         private Camera mainCamera;
         private Camera menuBlendCamera;
         private Transform wakingMark;
@@ -339,8 +336,8 @@ namespace CysaVik
         private Image tutorialRightClickIcon;
         private RectTransform tutorialGuideRect;
         private RectTransform tutorialFinishDrawingRect;
-        private TutorialGuideStep positionedTutorialGuideStep = TutorialGuideStep.Complete;
-        private TutorialGuideStep configuredTutorialGuideLayoutStep = TutorialGuideStep.Complete;
+        private TutorialGuideStep positionedTutorialGuideStep = TutorialGuideStep.None;
+        private TutorialGuideStep configuredTutorialGuideLayoutStep = TutorialGuideStep.None;
         private bool tutorialGuidePositionCached;
         private ParticleSystem juiceParticles;
         private Material juiceParticleMaterial;
@@ -420,7 +417,7 @@ namespace CysaVik
         private bool tutorialPickupPulseActive;
         private bool tutorialPaperFinishRequested;
         private bool tutorialRotationObserved;
-        private TutorialGuideStep tutorialGuideStep = TutorialGuideStep.Complete;
+        private TutorialGuideStep tutorialGuideStep = TutorialGuideStep.None;
         private bool paperWasWriting;
         private bool paperWasErasing;
         private bool calculatorHadDisplayContent;

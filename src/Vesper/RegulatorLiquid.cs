@@ -172,6 +172,34 @@ namespace Vesper
             AddFace(poly, outward, smoothSide);
         }
 
+        private void AddFace(List<Vector3> polygon, Vector3 normal, bool smooth)
+        {
+            if (polygon.Count < 3) return;
+            int start = vertices.Count;
+            var area = Vector3.zero;
+            for (int i = 0; i < polygon.Count; i++)
+            {
+                var point = polygon[i];
+                // Points are in vessel units (y along the axis); the mesh holds them on the
+                // vessel's scaled local axes, and normals through the inverse transpose of those.
+                vertices.Add(localRight * point.x + localUp * point.y + localForward * point.z);
+                var face = smooth ? new Vector3(point.x, 0f, point.z) : normal;
+                smoothNormals.Add((Vector3.Cross(localUp, localForward) * face.x
+                    + Vector3.Cross(localForward, localRight) * face.y
+                    + Vector3.Cross(localRight, localUp) * face.z).normalized);
+                if (i > 1) area += Vector3.Cross(polygon[i - 1] - polygon[0], point - polygon[0]);
+            }
+
+            // Loops arrive turning either way, so each fan triangle is wound to face normal.
+            bool flip = Vector3.Dot(area, normal) < 0f;
+            for (int i = 2; i < polygon.Count; i++)
+            {
+                indices.Add(start);
+                indices.Add(start + (flip ? i : i - 1));
+                indices.Add(start + (flip ? i - 1 : i));
+            }
+        }
+
         private void Build()
         {
             vertices.Clear();
