@@ -95,8 +95,8 @@ namespace UnityEngine
 
         public static void Run(float seconds, float framesPerSecond = 60f)
         {
-            float step = 1f / framesPerSecond;
-            for (float elapsed = 0f; elapsed < seconds && !QuitRequested; elapsed += step) Step(step);
+            int frames = (int)System.Math.Round(seconds * framesPerSecond);
+            for (int i = 0; i < frames && !QuitRequested; i++) Step(1f / framesPerSecond);
         }
 
         public static void Step(float unscaledDeltaTime = 1f / 60f)
