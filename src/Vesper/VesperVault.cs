@@ -260,7 +260,7 @@ namespace Vesper
             touchedDialMask |= 1 << position;
             // A match unlocks at once, so a wrong-entry check only arms after all six dials have
             // been stepped without matching.
-            if (DigitsMatchCode()) { attemptPending=false; touchedDialMask=0; TryBeginUnlock(); }
+            if (DigitsMatchCode()) { attemptPending=false; touchedDialMask=0; Confirm(); }
             else if (touchedDialMask == (1 << digits.Length) - 1) { attemptPending=true; wrongAttemptIdle=0f; }
         }
 
@@ -305,7 +305,7 @@ namespace Vesper
             return true;
         }
 
-        public bool Confirm() => TryBeginUnlock();
+        public bool Confirm() => ProgressionReady && TryBeginUnlock();
         private void Update()
         {
             // Releasing, failure-reset, closing or ending state clears hover and blocks all
