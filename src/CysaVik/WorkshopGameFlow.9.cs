@@ -245,7 +245,7 @@ namespace CysaVik
             if (exitButton != null) { exitButton.onClick.AddListener(ExitGame); }
             if (pauseButton != null) { pauseButton.onClick.AddListener(PauseGame); }
             if (resumeButton != null) { resumeButton.onClick.AddListener(ResumeGame); }
-            if (pauseRestartButton != null) { pauseRestartButton.onClick.AddListener(RestartGame); }
+            if (pauseRestartButton != null) { pauseRestartButton.onClick.AddListener(RetryGame); }
             if (pauseMenuButton != null) { pauseMenuButton.onClick.AddListener(ReturnToMainMenu); }
             if (pauseSettingsButton != null) { pauseSettingsButton.onClick.AddListener(ToggleSettingsPopup); }
             if (endingRestartButton != null) { endingRestartButton.onClick.AddListener(RetryGame); }
