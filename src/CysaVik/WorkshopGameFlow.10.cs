@@ -340,6 +340,7 @@ namespace CysaVik
             tutorialGuideStep = TutorialGuideStep.None;
             openingTutorialActive = false;
             openingAwaitingPickup = false;
+            pickupIntroductionStarted = true;
             ClearQueuedAndActiveDialogue();
             timerRunning = true;
             // Timer starts at the full gameplaySeconds, never below 1 second, so a zero or
