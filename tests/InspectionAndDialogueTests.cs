@@ -1,0 +1,340 @@
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using CysaVik;
+using TMPro;
+using UnityEngine;
+using UnityEngine.InputSystem;
+using UnityEngine.InputSystem.Controls;
+using UnityEngine.UI;
+using Vesper;
+using Xunit;
+
+namespace Workshop.Tests
+{
+    public class InspectionAndDialogueTests
+    {
+        // J4: a left click picks the cube up (Inspecting) and focuses the face toward the seat;
+        // a right-drag turns it and the release snaps to the nearest face; Escape steps back to
+        // the desk, and pauses once seated.
+        [Fact]
+        public void InspectingTheCubeTurnsItSnapsToAFaceAndEscapeStepsBack()
+        {
+            Host.Reset();
+            WorkshopGameFlow flow = StartSkipped();
+            Transform cube = GameObject.Find("PIP Puzzle Cube").transform;
+            Vector2 centre = CubeCentre();
+            WorkshopScene.Drag(Mouse.current.leftButton, centre, centre);
+            Assert.Equal("Inspecting", State(flow));
+            Host.Run(1.2f);
+            Assert.Equal("FaceFocused", State(flow));
+            Assert.Equal("Calculator", Face(flow));
+
+            centre = CubeCentre();
+            Quaternion before = cube.rotation;
+            Host.MovePointer(centre);
+            Host.Press(Mouse.current.rightButton);
+            Host.Step();
+            for (int i = 1; i <= 20; i++)
+            {
+                Host.MovePointer(centre + new Vector2(-18f * i, 0f));
+                Host.Step();
+            }
+            Assert.Equal("Inspecting", State(flow));
+            Assert.True(Quaternion.Angle(before, cube.rotation) > 30f);
+            Host.Release(Mouse.current.rightButton);
+            Host.Step();
+            Host.Run(1f);
+            Assert.Equal("FaceFocused", State(flow));
+            Assert.Equal("PowerRouting", Face(flow));
+            Vector3 towardCamera = (Camera.main.transform.position - cube.position).normalized;
+            Assert.True(Vector3.Dot(CubeScene.Find(cube.gameObject, "PuzzleA").transform.forward, towardCamera) > 0.99f);
+
+            Key(Keyboard.current.escapeKey);
+            Assert.Equal("Seated", State(flow));
+            Assert.Equal("None", Face(flow));
+            Assert.False(WorkshopScene.Read<bool>(flow, "isPaused"));
+            Host.Run(1f);
+            Assert.True(Vector3.Distance(WorkshopScene.Find<Transform>("Camera marks/Desk - seated").position, Camera.main.transform.position) < 0.05f);
+            Key(Keyboard.current.escapeKey);
+            Assert.True(WorkshopScene.Read<bool>(flow, "isPaused"));
+            Assert.Empty(Host.Exceptions);
+        }
+
+        // J17: H on the routing face asks Pip for the routing hint.
+        [Fact]
+        public void HintOnTheRoutingFaceSaysTheRoutingHint()
+        {
+            Host.Reset();
+            WorkshopGameFlow flow = StartSkipped();
+            PickUp(flow);
+            TurnCube(new Vector2(-360f, 0f));
+            Assert.Equal("PowerRouting", Face(flow));
+            WaitForQuiet(flow);
+
+            Key(Keyboard.current.hKey);
+            Assert.Equal("ROUTING_HINT", ActiveKey(flow));
+            Host.Step();
+            Assert.Equal("Watch the pattern, adjust the levers, then press CONFIRM to check them.", Subtitles().text);
+            Assert.Empty(Host.Exceptions);
+        }
+
+        // RequestContextHint: each face in view has its own hint branch. The calculator has none,
+        // optics hints while its target rests, and the sanctum helps only once every panel is
+        // solved and the final task has been told.
+        [Fact]
+        public void HintsFollowTheFaceInViewAndTheSanctumWaitsForTheFinalTask()
+        {
+            Host.Reset();
+            WorkshopGameFlow flow = StartSkipped();
+            GameObject cube = GameObject.Find("PIP Puzzle Cube");
+            PickUp(flow);
+            WaitForQuiet(flow);
+            Assert.Null(HintFor(flow));
+
+            TurnCube(new Vector2(-720f, 0f));
+            Assert.Equal("OpticalIndex", Face(flow));
+            Assert.Equal("OPTICS_HINT", HintFor(flow));
+
+            TurnCube(new Vector2(0f, 360f));
+            Assert.Equal("Sanctum", Face(flow));
+            Assert.Null(HintFor(flow));
+
+            cube.GetComponent<VesperRouting>().onSolved.Invoke();
+            cube.GetComponent<VesperPressure>().onStabilized.Invoke();
+            cube.GetComponent<VesperOptics>().onSolved.Invoke();
+            cube.GetComponent<VesperLabyrinth>().onSolved.Invoke();
+            Until(() => WorkshopScene.Read<bool>(flow, "finalTaskPresented"), 90f);
+            Assert.Equal("FINAL_HELP", HintFor(flow));
+            Assert.Empty(Host.Exceptions);
+        }
+
+        // J18: after a long idle Pip says an idle line with the catalog's text and mood, speaking;
+        // repeated failures queue FAILURE_SUPPORT, which waits for the idle line to end and then
+        // plays with the catalog's mood and the minutes left filled in; a finished line leaves
+        // Pip's face Happy and quiet.
+        [Fact]
+        public void PipSpeaksCatalogLinesOneAtATimeAfterIdleAndRepeatedFailures()
+        {
+            Host.Reset();
+            WorkshopGameFlow flow = StartSkipped(f => f.gameplaySeconds = 200f);
+            PipDialogueCueCatalog catalog = WorkshopScene.Find<PipDialogueCueCatalog>("Workshop UI/Pip Dialogue Cues");
+            catalog.TryGetCue("FAILURE_SUPPORT", out PipDialogueCueEntry support);
+            support.subtitleText = "Hey. {minutesRemaining} minutes is plenty. I'm still on your side.";
+            PipPixelScreen screen = CubeScene.Find(GameObject.Find("PIP Puzzle Cube"), "PIP_PixelScreen").GetComponent<PipPixelScreen>();
+
+            Host.Run(44f);
+            Assert.Equal(string.Empty, ActiveKey(flow));
+            Until(() => ActiveKey(flow) != string.Empty, 2f);
+            string idle = ActiveKey(flow);
+            Assert.Contains(idle, new[] { "IDLE_A", "IDLE_B" });
+            catalog.TryGetCue(idle, out PipDialogueCueEntry idleEntry);
+            Host.Step();
+            Assert.Equal(idleEntry.subtitleText, Subtitles().text);
+            Assert.Equal(idle == "IDLE_A" ? PipPixelScreen.Mood.Curious : PipPixelScreen.Mood.Wink, WorkshopScene.Read<PipPixelScreen.Mood>(screen, "mood"));
+            Assert.True(WorkshopScene.Read<bool>(screen, "talking"));
+
+            VesperRouting routing = GameObject.Find("PIP Puzzle Cube").GetComponent<VesperRouting>();
+            for (int i = 0; i < 3; i++) routing.onFailed.Invoke();
+            Host.Step();
+            Assert.Equal(idle, ActiveKey(flow));
+            Until(() => ActiveKey(flow) != idle, 10f);
+            Assert.Equal("FAILURE_SUPPORT", ActiveKey(flow));
+            Host.Step();
+            Assert.Equal("Hey. 3 minutes is plenty. I'm still on your side.", Subtitles().text);
+            Assert.Equal(PipPixelScreen.Mood.Sad, WorkshopScene.Read<PipPixelScreen.Mood>(screen, "mood"));
+            Assert.True(WorkshopScene.Read<bool>(screen, "talking"));
+
+            Until(() => ActiveKey(flow) == string.Empty, 10f);
+            Host.Step();
+            Assert.Equal(string.Empty, Subtitles().text);
+            Assert.Equal(PipPixelScreen.Mood.Happy, WorkshopScene.Read<PipPixelScreen.Mood>(screen, "mood"));
+            Assert.False(WorkshopScene.Read<bool>(screen, "talking"));
+            Assert.Empty(Host.Exceptions);
+        }
+
+        // UpdateDialogue and QueueDialogueCue: the highest priority plays first even when queued
+        // later, equal priorities keep their queue order, a one-shot cue (TIME_FIVE) is not said
+        // twice, while a cue the code lists as repeatable (FAILURE_SUPPORT) is.
+        [Fact]
+        public void DialogueGoesByPriorityThenQueueOrderAndOneShotCuesPlayOnce()
+        {
+            Host.Reset();
+            WorkshopGameFlow flow = StartSkipped();
+            GameObject cube = GameObject.Find("PIP Puzzle Cube");
+            VesperRouting routing = cube.GetComponent<VesperRouting>();
+            for (int i = 0; i < 3; i++) routing.onFailed.Invoke();
+            cube.GetComponent<VesperOptics>().onSolved.Invoke();
+            cube.GetComponent<VesperPressure>().onStabilized.Invoke();
+            List<string> spoken = Record(flow, 20f);
+            Assert.Equal(new[] { "OPTICS_SOLVED", "PRESSURE_SOLVED", "CLUE_FIRST" }, spoken.GetRange(0, 3));
+            Assert.Contains("FAILURE_SUPPORT", spoken);
+            WaitForQuiet(flow);
+
+            WorkshopScene.Write(flow, "timeRemaining", 300.3f);
+            Host.Run(1f);
+            Assert.Equal("TIME_FIVE", ActiveKey(flow));
+            WaitForQuiet(flow);
+            WorkshopScene.Write(flow, "timeRemaining", 300.3f);
+            Assert.DoesNotContain("TIME_FIVE", Record(flow, 2f));
+
+            for (int i = 0; i < 3; i++) routing.onFailed.Invoke();
+            Host.Step();
+            Assert.Equal("FAILURE_SUPPORT", ActiveKey(flow));
+            Assert.Empty(Host.Exceptions);
+        }
+
+        // J5 in the flow: the first finished calculation on the calculator face draws CALC_FIRST,
+        // the first invalid one CALC_ERROR.
+        [Fact]
+        public void CalculatorFaceLinesPraiseTheFirstResultAndOwnTheFirstError()
+        {
+            Host.Reset();
+            WorkshopGameFlow flow = StartSkipped();
+            PickUp(flow);
+            WaitForQuiet(flow);
+
+            ClickKeys("1", "Add", "2", "Equals");
+            Until(() => ActiveKey(flow) != string.Empty, 1f);
+            Assert.Equal("CALC_FIRST", ActiveKey(flow));
+            Host.Step();
+            Assert.Equal("Arithmetic! I was built for this. Literally.", Subtitles().text);
+
+            ClickKeys("Clear", "1", "Divide", "0", "Equals");
+            Until(() => ActiveKey(flow) == "CALC_ERROR", 10f);
+            Host.Step();
+            Assert.Equal("That one doesn't compute. My face is fine. My maths is confused.", Subtitles().text);
+            Assert.Empty(Host.Exceptions);
+        }
+
+        // J6 in the flow: on the calculator face the camera zooms in by PaperFocusZoomDegrees
+        // while the pointer is over the paper and back out when it leaves; the first stroke
+        // draws PAPER_01.
+        [Fact]
+        public void PaperOnTheCalculatorFaceZoomsTheViewAndPraisesTheFirstStroke()
+        {
+            Host.Reset();
+            WorkshopGameFlow flow = StartSkipped();
+            PickUp(flow);
+            WaitForQuiet(flow);
+            float zoom = WorkshopScene.Read<float>(typeof(WorkshopGameFlow), "PaperFocusZoomDegrees");
+            float baseFieldOfView = Camera.main.fieldOfView;
+            Vector2 paper = Camera.main.WorldToScreenPoint(CubeScene.Find(GameObject.Find("PIP Puzzle Cube"), "PAPER").GetComponent<Renderer>().bounds.center);
+
+            Host.MovePointer(paper);
+            Host.Run(0.5f);
+            Assert.Equal(baseFieldOfView - zoom, Camera.main.fieldOfView, 3);
+            Host.MovePointer(new Vector2(100f, 100f));
+            Host.Run(0.5f);
+            Assert.Equal(baseFieldOfView, Camera.main.fieldOfView, 3);
+
+            WorkshopScene.Drag(Mouse.current.leftButton, paper + new Vector2(0f, 20f), paper - new Vector2(0f, 20f), 10);
+            Assert.Equal("PAPER_01", ActiveKey(flow));
+            Host.Step();
+            Assert.Equal("Beautiful. I'm assuming that's important.", Subtitles().text);
+            Assert.Empty(Host.Exceptions);
+        }
+
+        // Menu → Enter → wake → Seated, then SKIP TUTORIAL: gameplay with the timer running.
+        private static WorkshopGameFlow StartSkipped(Action<WorkshopGameFlow> configure = null)
+        {
+            WorkshopGameFlow flow = WorkshopScene.Build(configure);
+            Host.Step();
+            Key(Keyboard.current.enterKey);
+            Host.Run(9.2f);
+            WorkshopScene.Click(WorkshopScene.Find<Button>("Workshop UI/Gameplay HUD/Dialogue Panel/SKIP TUTORIAL"));
+            return flow;
+        }
+
+        private static void PickUp(WorkshopGameFlow flow)
+        {
+            Vector2 centre = CubeCentre();
+            WorkshopScene.Drag(Mouse.current.leftButton, centre, centre);
+            Until(() => State(flow) == "FaceFocused" && !WorkshopScene.Read<bool>(flow, "cameraTransition"), 3f);
+        }
+
+        // A right-drag from the cube's centre, then the face lock.
+        private static void TurnCube(Vector2 by)
+        {
+            Vector2 centre = CubeCentre();
+            WorkshopScene.Drag(Mouse.current.rightButton, centre, centre + by, 20);
+            Host.Run(1f);
+        }
+
+        // Presses H on a quiet Pip; the line it starts, or null when none.
+        private static string HintFor(WorkshopGameFlow flow)
+        {
+            WaitForQuiet(flow);
+            Key(Keyboard.current.hKey);
+            string key = ActiveKey(flow);
+            return key == string.Empty ? null : key;
+        }
+
+        private static void ClickKeys(params string[] keys)
+        {
+            GameObject cube = GameObject.Find("PIP Puzzle Cube");
+            foreach (string key in keys)
+            {
+                Vector2 point = CubeScene.ScreenPoint(Camera.main, CubeScene.Find(cube, "Key_" + key));
+                WorkshopScene.Drag(Mouse.current.leftButton, point, point);
+            }
+        }
+
+        private static Vector2 CubeCentre()
+        {
+            return Camera.main.WorldToScreenPoint(GameObject.Find("PIP Puzzle Cube").transform.position);
+        }
+
+        private static void Key(ButtonControl key)
+        {
+            Host.Press(key);
+            Host.Step();
+            Host.Release(key);
+            Host.Step();
+        }
+
+        // Steps until nothing is spoken or queued for half a second.
+        private static void WaitForQuiet(WorkshopGameFlow flow)
+        {
+            int quietFrames = 0;
+            for (int frame = 0; frame < 60 * 60 && quietFrames < 30; frame++)
+            {
+                Host.Step();
+                quietFrames = ActiveKey(flow) == string.Empty && WorkshopScene.Read<IList>(flow, "reactionQueue").Count == 0 ? quietFrames + 1 : 0;
+            }
+            Assert.Equal(30, quietFrames);
+        }
+
+        private static void Until(Func<bool> condition, float seconds)
+        {
+            for (int frame = 0; frame < seconds * 60f && !condition(); frame++) Host.Step();
+        }
+
+        // The lines that begin over the next seconds, in order.
+        private static List<string> Record(WorkshopGameFlow flow, float seconds)
+        {
+            List<string> spoken = new List<string>();
+            string last = ActiveKey(flow);
+            if (last != string.Empty) spoken.Add(last);
+            for (int frame = 0; frame < seconds * 60f; frame++)
+            {
+                Host.Step();
+                string key = ActiveKey(flow);
+                if (key != last && key != string.Empty) spoken.Add(key);
+                last = key;
+            }
+            return spoken;
+        }
+
+        private static TextMeshProUGUI Subtitles()
+        {
+            return WorkshopScene.Find<TextMeshProUGUI>("Workshop UI/Gameplay HUD/Dialogue Panel/Dialogue Subtitles");
+        }
+
+        private static string ActiveKey(WorkshopGameFlow flow) => WorkshopScene.Read<string>(flow, "activeReactionKey") ?? string.Empty;
+
+        private static string State(WorkshopGameFlow flow) => WorkshopScene.Read<object>(flow, "state").ToString();
+
+        private static string Face(WorkshopGameFlow flow) => WorkshopScene.Read<object>(flow, "currentFace").ToString();
+    }
+}
