@@ -1,6 +1,7 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Reflection;
 using CysaVik;
 using TMPro;
 using UnityEngine;
@@ -154,8 +155,9 @@ namespace Workshop.Tests
         }
 
         // UpdateDialogue and QueueDialogueCue: the highest priority plays first even when queued
-        // later, equal priorities keep their queue order, a one-shot cue (TIME_FIVE) is not said
-        // twice, while a cue the code lists as repeatable (FAILURE_SUPPORT) is.
+        // later, equal priorities keep their queue order, the first routing failure queues the A
+        // line, a one-shot cue (TIME_FIVE) is not said twice, while a cue the code lists as
+        // repeatable (FAILURE_SUPPORT) is.
         [Fact]
         public void DialogueGoesByPriorityThenQueueOrderAndOneShotCuesPlayOnce()
         {
@@ -163,7 +165,9 @@ namespace Workshop.Tests
             WorkshopGameFlow flow = StartSkipped();
             GameObject cube = GameObject.Find("PIP Puzzle Cube");
             VesperRouting routing = cube.GetComponent<VesperRouting>();
-            for (int i = 0; i < 3; i++) routing.onFailed.Invoke();
+            routing.onFailed.Invoke();
+            Assert.True((bool)typeof(WorkshopGameFlow).GetMethod("IsCuePending", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(flow, new object[] { "ROUTING_FAIL_A" }));
+            for (int i = 0; i < 2; i++) routing.onFailed.Invoke();
             cube.GetComponent<VesperOptics>().onSolved.Invoke();
             cube.GetComponent<VesperPressure>().onStabilized.Invoke();
             List<string> spoken = Record(flow, 20f);

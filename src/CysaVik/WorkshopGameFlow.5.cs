@@ -684,7 +684,7 @@ namespace CysaVik
             if (firstEntryGuidanceStillRelevant) return;
             // The count has already been incremented here, so the first spoken failure uses B when
             // the first one was suppressed, and A otherwise.
-            string id = routingFailureCount % 2 == 0 ? "ROUTING_FAIL_A" : "ROUTING_FAIL_B";
+            string id = routingFailureCount % 2 == 1 ? "ROUTING_FAIL_A" : "ROUTING_FAIL_B";
             QueueFailureCue(id, PipPixelScreen.Mood.Worried, Face.PowerRouting);
         }
 
