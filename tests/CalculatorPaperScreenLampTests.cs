@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Reflection;
 using CysaVik;
 using Haven;
 using UnityEngine;
@@ -219,7 +218,7 @@ namespace Workshop.Tests
             GameObject audio = new GameObject("Workshop Audio");
             audio.SetActive(false);
             WorkshopAudioManager manager = audio.AddComponent<WorkshopAudioManager>();
-            typeof(WorkshopAudioManager).GetField("lampFlickerClip", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(manager, AudioClip.Create("lampFlickerClip", 44100, 1, 44100, false));
+            WorkshopScene.Write(manager, "lampFlickerClip", AudioClip.Create("lampFlickerClip", 44100, 1, 44100, false));
             audio.SetActive(true);
             GameObject lamp = new GameObject("Worktop lamp");
             lamp.SetActive(false);
@@ -302,8 +301,7 @@ namespace Workshop.Tests
 
         private static void StepUntilDimmed(WorkshopLamp lamp, float seconds)
         {
-            for (int frame = 0; frame < seconds * 60f && lamp.practical.intensity >= 2f; frame++) Host.Step();
-            Assert.True(lamp.practical.intensity < 2f);
+            Assert.True(TestPlay.RunUntil(() => lamp.practical.intensity < 2f, seconds));
         }
 
         private static Color BulbEmission(WorkshopLamp lamp)
@@ -345,15 +343,7 @@ namespace Workshop.Tests
 
         private static void ClickKeys(GameObject cube, Camera camera, params string[] keys)
         {
-            foreach (string key in keys)
-            {
-                Host.MovePointer(CubeScene.ScreenPoint(camera, CubeScene.Find(cube, "Key_" + key)));
-                Host.Step();
-                Host.Press(Mouse.current.leftButton);
-                Host.Step();
-                Host.Release(Mouse.current.leftButton);
-                Host.Step();
-            }
+            foreach (string key in keys) TestPlay.Click(CubeScene.ScreenPoint(camera, CubeScene.Find(cube, "Key_" + key)));
         }
 
         private static Color32[] Readout(string expression, string result)

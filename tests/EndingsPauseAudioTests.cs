@@ -5,7 +5,6 @@ using System.Reflection;
 using CysaVik;
 using UnityEngine;
 using UnityEngine.InputSystem;
-using UnityEngine.InputSystem.Controls;
 using UnityEngine.UI;
 using Vesper;
 using Xunit;
@@ -34,20 +33,20 @@ namespace Workshop.Tests
             Assert.Equal("00:19", WorkshopScene.Read<string>(pip, "countdownText"));
 
             List<string> lines = new List<string>();
-            for (int frame = 0; frame < 60 * 60 && State(flow) != "TimeExpired"; frame++)
+            for (int frame = 0; frame < 60 * 60 && TestPlay.State(flow) != "TimeExpired"; frame++)
             {
                 Host.Step();
                 Record(flow, lines);
             }
             Assert.Equal(new[] { "TIME_HALF", "LOSE_01", "LOSE_02", "LOSE_03", "LOSE_04" }, lines);
-            Assert.Equal("TimeExpired", State(flow));
+            Assert.Equal("TimeExpired", TestPlay.State(flow));
             Host.Step();
             Assert.Equal("YOU FAILED", WorkshopScene.Find<Text>("Workshop UI/Ending Screen/Ending Card/Ending Title").text);
             Assert.True(WorkshopScene.Find<Button>("Workshop UI/Ending Screen/Ending Card/Ending Main Menu Button").gameObject.activeInHierarchy);
 
             WorkshopScene.Click(WorkshopScene.Find<Button>("Workshop UI/Ending Screen/Ending Card/Ending Restart Button"));
             Host.Step();
-            Assert.Equal("Waking", State(WorkshopScene.Flow));
+            Assert.Equal("Waking", TestPlay.State(WorkshopScene.Flow));
             Assert.DoesNotContain(WorkshopAudioCue.MenuOpen, WorkshopScene.SoundingCues());
             Assert.Empty(Host.Exceptions);
         }
@@ -110,7 +109,7 @@ namespace Workshop.Tests
             Host.Run(0.5f);
             Assert.True(Quaternion.Angle(before, capsule.rotation) > 30f);
 
-            for (int frame = 0; frame < 60 * 30 && State(flow) != "Success"; frame++)
+            for (int frame = 0; frame < 60 * 30 && TestPlay.State(flow) != "Success"; frame++)
             {
                 Host.Step();
                 Record(flow, lines);
@@ -121,7 +120,7 @@ namespace Workshop.Tests
             Assert.False(WorkshopScene.Find<Button>("Workshop UI/Ending Screen/Ending Card/Ending Restart Button").gameObject.activeInHierarchy);
 
             Host.Run(9f);
-            Assert.Equal("Menu", State(WorkshopScene.Flow));
+            Assert.Equal("Menu", TestPlay.State(WorkshopScene.Flow));
             Assert.Empty(Host.Exceptions);
         }
 
@@ -134,7 +133,7 @@ namespace Workshop.Tests
             Host.Reset();
             WorkshopGameFlow flow = WorkshopScene.Build();
             Host.Step();
-            Press(Keyboard.current.escapeKey);
+            TestPlay.Tap(Keyboard.current.escapeKey);
             Assert.False(WorkshopScene.Read<bool>(flow, "isPaused"));
             Assert.Throws<InvalidOperationException>(() => WorkshopScene.Click(Control("Workshop UI/Gameplay HUD/Pause Button")));
             WorkshopScene.Click(Control("Workshop UI/Menu Screen/Editorial Rail/Settings Button"));
@@ -142,15 +141,15 @@ namespace Workshop.Tests
             WorkshopScene.Click(Control("Workshop UI/Menu Screen/Editorial Rail/Settings Button"));
 
             WorkshopScene.Click(Control("Workshop UI/Menu Screen/Editorial Rail/Start Button"));
-            Assert.Equal("Waking", State(flow));
-            Press(Keyboard.current.escapeKey);
+            Assert.Equal("Waking", TestPlay.State(flow));
+            TestPlay.Tap(Keyboard.current.escapeKey);
             Host.SetFocus(false);
             Host.SetFocus(true);
             Assert.False(WorkshopScene.Read<bool>(flow, "isPaused"));
 
             Host.Run(9f);
             WorkshopScene.Click(Control("Workshop UI/Gameplay HUD/Dialogue Panel/SKIP TUTORIAL"));
-            Press(Keyboard.current.escapeKey);
+            TestPlay.Tap(Keyboard.current.escapeKey);
             float frozen = WorkshopScene.Read<float>(flow, "timeRemaining");
             Host.Run(2.2f);
             Assert.True(WorkshopScene.Read<bool>(flow, "isPaused"));
@@ -172,7 +171,7 @@ namespace Workshop.Tests
             WorkshopScene.Click(Control("Workshop UI/Pause Screen/Pause Card/Pause Restart Button"));
             Host.Step();
             flow = WorkshopScene.Flow;
-            Assert.Equal("Waking", State(flow));
+            Assert.Equal("Waking", TestPlay.State(flow));
             Assert.Equal(1f, Time.timeScale);
 
             Host.Run(9f);
@@ -180,7 +179,7 @@ namespace Workshop.Tests
             Host.Step();
             WorkshopScene.Click(Control("Workshop UI/Pause Screen/Pause Card/Pause Main Menu Button"));
             Host.Step();
-            Assert.Equal("Menu", State(WorkshopScene.Flow));
+            Assert.Equal("Menu", TestPlay.State(WorkshopScene.Flow));
 
             WorkshopScene.Click(Control("Workshop UI/Menu Screen/Editorial Rail/Exit Button"));
             Assert.True(Host.QuitRequested);
@@ -205,10 +204,10 @@ namespace Workshop.Tests
             ContextMenu("Trigger Failure Ending");
             Assert.Contains(WorkshopAudioCue.EndingFailureMusic, WorkshopScene.SoundingCues());
             Host.Run(19f);
-            Assert.Equal("TimeExpired", State(flow));
+            Assert.Equal("TimeExpired", TestPlay.State(flow));
             WorkshopScene.Click(Control("Workshop UI/Ending Screen/Ending Card/Ending Main Menu Button"));
             Host.Step();
-            Assert.Equal("Menu", State(WorkshopScene.Flow));
+            Assert.Equal("Menu", TestPlay.State(WorkshopScene.Flow));
 
             ContextMenu("Trigger Win Ending");
             Assert.True(WorkshopScene.Read<bool>(WorkshopScene.Flow, "successStarted"));
@@ -232,7 +231,7 @@ namespace Workshop.Tests
             Assert.Superset(new HashSet<WorkshopAudioCue> { WorkshopAudioCue.WorkshopRoomTone, WorkshopAudioCue.WeatherWindLoop,
                 WorkshopAudioCue.WeatherRainLoop, WorkshopAudioCue.MenuMusic, WorkshopAudioCue.MenuOpen }, WorkshopScene.SoundingCues().ToHashSet());
 
-            Press(Keyboard.current.enterKey);
+            TestPlay.Tap(Keyboard.current.enterKey);
             AudioSource chatter = WorkshopScene.Read<AudioSource>(audio, "pipChatterSource");
             Assert.True(chatter.isPlaying);
             Assert.Equal("WAKE_01", chatter.clip.name);
@@ -369,23 +368,11 @@ namespace Workshop.Tests
         {
             WorkshopGameFlow flow = WorkshopScene.Build(configure);
             Host.Step();
-            Press(Keyboard.current.enterKey);
+            TestPlay.Tap(Keyboard.current.enterKey);
             Host.Run(9f);
             WorkshopScene.Click(WorkshopScene.Find<Button>("Workshop UI/Gameplay HUD/Dialogue Panel/SKIP TUTORIAL"));
             return flow;
         }
 
-        private static void Press(ButtonControl key)
-        {
-            Host.Press(key);
-            Host.Step();
-            Host.Release(key);
-            Host.Step();
-        }
-
-        private static string State(WorkshopGameFlow flow)
-        {
-            return WorkshopScene.Read<object>(flow, "state").ToString();
-        }
     }
 }

@@ -1,13 +1,9 @@
-using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Reflection;
 using CysaVik;
-using TMPro;
 using UnityEngine;
 using UnityEngine.InputSystem;
-using UnityEngine.InputSystem.Controls;
-using UnityEngine.UI;
 using Vesper;
 using Xunit;
 
@@ -22,13 +18,13 @@ namespace Workshop.Tests
         public void InspectingTheCubeTurnsItSnapsToAFaceAndEscapeStepsBack()
         {
             Host.Reset();
-            WorkshopGameFlow flow = StartSkipped();
+            WorkshopGameFlow flow = TestPlay.StartPastTutorial();
             Transform cube = GameObject.Find("PIP Puzzle Cube").transform;
             Vector2 centre = CubeCentre();
             WorkshopScene.Drag(Mouse.current.leftButton, centre, centre);
-            Assert.Equal("Inspecting", State(flow));
+            Assert.Equal("Inspecting", TestPlay.State(flow));
             Host.Run(1.2f);
-            Assert.Equal("FaceFocused", State(flow));
+            Assert.Equal("FaceFocused", TestPlay.State(flow));
             Assert.Equal("Calculator", Face(flow));
 
             centre = CubeCentre();
@@ -41,23 +37,23 @@ namespace Workshop.Tests
                 Host.MovePointer(centre + new Vector2(-18f * i, 0f));
                 Host.Step();
             }
-            Assert.Equal("Inspecting", State(flow));
+            Assert.Equal("Inspecting", TestPlay.State(flow));
             Assert.True(Quaternion.Angle(before, cube.rotation) > 30f);
             Host.Release(Mouse.current.rightButton);
             Host.Step();
             Host.Run(1f);
-            Assert.Equal("FaceFocused", State(flow));
+            Assert.Equal("FaceFocused", TestPlay.State(flow));
             Assert.Equal("PowerRouting", Face(flow));
             Vector3 towardCamera = (Camera.main.transform.position - cube.position).normalized;
             Assert.True(Vector3.Dot(CubeScene.Find(cube.gameObject, "PuzzleA").transform.forward, towardCamera) > 0.99f);
 
-            Key(Keyboard.current.escapeKey);
-            Assert.Equal("Seated", State(flow));
+            TestPlay.Tap(Keyboard.current.escapeKey);
+            Assert.Equal("Seated", TestPlay.State(flow));
             Assert.Equal("None", Face(flow));
             Assert.False(WorkshopScene.Read<bool>(flow, "isPaused"));
             Host.Run(1f);
             Assert.True(Vector3.Distance(WorkshopScene.Find<Transform>("Camera marks/Desk - seated").position, Camera.main.transform.position) < 0.05f);
-            Key(Keyboard.current.escapeKey);
+            TestPlay.Tap(Keyboard.current.escapeKey);
             Assert.True(WorkshopScene.Read<bool>(flow, "isPaused"));
             Assert.Empty(Host.Exceptions);
         }
@@ -67,16 +63,16 @@ namespace Workshop.Tests
         public void HintOnTheRoutingFaceSaysTheRoutingHint()
         {
             Host.Reset();
-            WorkshopGameFlow flow = StartSkipped();
+            WorkshopGameFlow flow = TestPlay.StartPastTutorial();
             PickUp(flow);
             TurnCube(new Vector2(-360f, 0f));
             Assert.Equal("PowerRouting", Face(flow));
             WaitForQuiet(flow);
 
-            Key(Keyboard.current.hKey);
+            TestPlay.Tap(Keyboard.current.hKey);
             Assert.Equal("ROUTING_HINT", ActiveKey(flow));
             Host.Step();
-            Assert.Equal("Watch the pattern, adjust the levers, then press CONFIRM to check them.", Subtitles().text);
+            Assert.Equal("Watch the pattern, adjust the levers, then press CONFIRM to check them.", TestPlay.Subtitles().text);
             Assert.Empty(Host.Exceptions);
         }
 
@@ -87,7 +83,7 @@ namespace Workshop.Tests
         public void HintsFollowTheFaceInViewAndTheSanctumWaitsForTheFinalTask()
         {
             Host.Reset();
-            WorkshopGameFlow flow = StartSkipped();
+            WorkshopGameFlow flow = TestPlay.StartPastTutorial();
             GameObject cube = GameObject.Find("PIP Puzzle Cube");
             PickUp(flow);
             WaitForQuiet(flow);
@@ -105,7 +101,7 @@ namespace Workshop.Tests
             cube.GetComponent<VesperPressure>().onStabilized.Invoke();
             cube.GetComponent<VesperOptics>().onSolved.Invoke();
             cube.GetComponent<VesperLabyrinth>().onSolved.Invoke();
-            Until(() => WorkshopScene.Read<bool>(flow, "finalTaskPresented"), 90f);
+            TestPlay.RunUntil(() => WorkshopScene.Read<bool>(flow, "finalTaskPresented"), 90f);
             Assert.Equal("FINAL_HELP", HintFor(flow));
             Assert.Empty(Host.Exceptions);
         }
@@ -118,7 +114,7 @@ namespace Workshop.Tests
         public void PipSpeaksCatalogLinesOneAtATimeAfterIdleAndRepeatedFailures()
         {
             Host.Reset();
-            WorkshopGameFlow flow = StartSkipped(f => f.gameplaySeconds = 200f);
+            WorkshopGameFlow flow = TestPlay.StartPastTutorial(f => f.gameplaySeconds = 200f);
             PipDialogueCueCatalog catalog = WorkshopScene.Find<PipDialogueCueCatalog>("Workshop UI/Pip Dialogue Cues");
             catalog.TryGetCue("FAILURE_SUPPORT", out PipDialogueCueEntry support);
             support.subtitleText = "Hey. {minutesRemaining} minutes is plenty. I'm still on your side.";
@@ -126,12 +122,12 @@ namespace Workshop.Tests
 
             Host.Run(44f);
             Assert.Equal(string.Empty, ActiveKey(flow));
-            Until(() => ActiveKey(flow) != string.Empty, 2f);
+            TestPlay.RunUntil(() => ActiveKey(flow) != string.Empty, 2f);
             string idle = ActiveKey(flow);
             Assert.Contains(idle, new[] { "IDLE_A", "IDLE_B" });
             catalog.TryGetCue(idle, out PipDialogueCueEntry idleEntry);
             Host.Step();
-            Assert.Equal(idleEntry.subtitleText, Subtitles().text);
+            Assert.Equal(idleEntry.subtitleText, TestPlay.Subtitles().text);
             Assert.Equal(idle == "IDLE_A" ? PipPixelScreen.Mood.Curious : PipPixelScreen.Mood.Wink, WorkshopScene.Read<PipPixelScreen.Mood>(screen, "mood"));
             Assert.True(WorkshopScene.Read<bool>(screen, "talking"));
 
@@ -139,16 +135,16 @@ namespace Workshop.Tests
             for (int i = 0; i < 3; i++) routing.onFailed.Invoke();
             Host.Step();
             Assert.Equal(idle, ActiveKey(flow));
-            Until(() => ActiveKey(flow) != idle, 10f);
+            TestPlay.RunUntil(() => ActiveKey(flow) != idle, 10f);
             Assert.Equal("FAILURE_SUPPORT", ActiveKey(flow));
             Host.Step();
-            Assert.Equal("Hey. 3 minutes is plenty. I'm still on your side.", Subtitles().text);
+            Assert.Equal("Hey. 3 minutes is plenty. I'm still on your side.", TestPlay.Subtitles().text);
             Assert.Equal(PipPixelScreen.Mood.Sad, WorkshopScene.Read<PipPixelScreen.Mood>(screen, "mood"));
             Assert.True(WorkshopScene.Read<bool>(screen, "talking"));
 
-            Until(() => ActiveKey(flow) == string.Empty, 10f);
+            TestPlay.RunUntil(() => ActiveKey(flow) == string.Empty, 10f);
             Host.Step();
-            Assert.Equal(string.Empty, Subtitles().text);
+            Assert.Equal(string.Empty, TestPlay.Subtitles().text);
             Assert.Equal(PipPixelScreen.Mood.Happy, WorkshopScene.Read<PipPixelScreen.Mood>(screen, "mood"));
             Assert.False(WorkshopScene.Read<bool>(screen, "talking"));
             Assert.Empty(Host.Exceptions);
@@ -162,7 +158,7 @@ namespace Workshop.Tests
         public void DialogueGoesByPriorityThenQueueOrderAndOneShotCuesPlayOnce()
         {
             Host.Reset();
-            WorkshopGameFlow flow = StartSkipped();
+            WorkshopGameFlow flow = TestPlay.StartPastTutorial();
             GameObject cube = GameObject.Find("PIP Puzzle Cube");
             VesperRouting routing = cube.GetComponent<VesperRouting>();
             routing.onFailed.Invoke();
@@ -194,20 +190,20 @@ namespace Workshop.Tests
         public void CalculatorFaceLinesPraiseTheFirstResultAndOwnTheFirstError()
         {
             Host.Reset();
-            WorkshopGameFlow flow = StartSkipped();
+            WorkshopGameFlow flow = TestPlay.StartPastTutorial();
             PickUp(flow);
             WaitForQuiet(flow);
 
             ClickKeys("1", "Add", "2", "Equals");
-            Until(() => ActiveKey(flow) != string.Empty, 1f);
+            TestPlay.RunUntil(() => ActiveKey(flow) != string.Empty, 1f);
             Assert.Equal("CALC_FIRST", ActiveKey(flow));
             Host.Step();
-            Assert.Equal("Arithmetic! I was built for this. Literally.", Subtitles().text);
+            Assert.Equal("Arithmetic! I was built for this. Literally.", TestPlay.Subtitles().text);
 
             ClickKeys("Clear", "1", "Divide", "0", "Equals");
-            Until(() => ActiveKey(flow) == "CALC_ERROR", 10f);
+            TestPlay.RunUntil(() => ActiveKey(flow) == "CALC_ERROR", 10f);
             Host.Step();
-            Assert.Equal("That one doesn't compute. My face is fine. My maths is confused.", Subtitles().text);
+            Assert.Equal("That one doesn't compute. My face is fine. My maths is confused.", TestPlay.Subtitles().text);
             Assert.Empty(Host.Exceptions);
         }
 
@@ -218,7 +214,7 @@ namespace Workshop.Tests
         public void PaperOnTheCalculatorFaceZoomsTheViewAndPraisesTheFirstStroke()
         {
             Host.Reset();
-            WorkshopGameFlow flow = StartSkipped();
+            WorkshopGameFlow flow = TestPlay.StartPastTutorial();
             PickUp(flow);
             WaitForQuiet(flow);
             float zoom = WorkshopScene.Read<float>(typeof(WorkshopGameFlow), "PaperFocusZoomDegrees");
@@ -235,26 +231,15 @@ namespace Workshop.Tests
             WorkshopScene.Drag(Mouse.current.leftButton, paper + new Vector2(0f, 20f), paper - new Vector2(0f, 20f), 10);
             Assert.Equal("PAPER_01", ActiveKey(flow));
             Host.Step();
-            Assert.Equal("Beautiful. I'm assuming that's important.", Subtitles().text);
+            Assert.Equal("Beautiful. I'm assuming that's important.", TestPlay.Subtitles().text);
             Assert.Empty(Host.Exceptions);
-        }
-
-        // Menu → Enter → wake → Seated, then SKIP TUTORIAL: gameplay with the timer running.
-        private static WorkshopGameFlow StartSkipped(Action<WorkshopGameFlow> configure = null)
-        {
-            WorkshopGameFlow flow = WorkshopScene.Build(configure);
-            Host.Step();
-            Key(Keyboard.current.enterKey);
-            Host.Run(9.2f);
-            WorkshopScene.Click(WorkshopScene.Find<Button>("Workshop UI/Gameplay HUD/Dialogue Panel/SKIP TUTORIAL"));
-            return flow;
         }
 
         private static void PickUp(WorkshopGameFlow flow)
         {
             Vector2 centre = CubeCentre();
             WorkshopScene.Drag(Mouse.current.leftButton, centre, centre);
-            Until(() => State(flow) == "FaceFocused" && !WorkshopScene.Read<bool>(flow, "cameraTransition"), 3f);
+            TestPlay.RunUntil(() => TestPlay.State(flow) == "FaceFocused" && !WorkshopScene.Read<bool>(flow, "cameraTransition"), 3f);
         }
 
         // A right-drag from the cube's centre, then the face lock.
@@ -269,7 +254,7 @@ namespace Workshop.Tests
         private static string HintFor(WorkshopGameFlow flow)
         {
             WaitForQuiet(flow);
-            Key(Keyboard.current.hKey);
+            TestPlay.Tap(Keyboard.current.hKey);
             string key = ActiveKey(flow);
             return key == string.Empty ? null : key;
         }
@@ -277,24 +262,12 @@ namespace Workshop.Tests
         private static void ClickKeys(params string[] keys)
         {
             GameObject cube = GameObject.Find("PIP Puzzle Cube");
-            foreach (string key in keys)
-            {
-                Vector2 point = CubeScene.ScreenPoint(Camera.main, CubeScene.Find(cube, "Key_" + key));
-                WorkshopScene.Drag(Mouse.current.leftButton, point, point);
-            }
+            foreach (string key in keys) TestPlay.ClickPart(cube, "Key_" + key);
         }
 
         private static Vector2 CubeCentre()
         {
             return Camera.main.WorldToScreenPoint(GameObject.Find("PIP Puzzle Cube").transform.position);
-        }
-
-        private static void Key(ButtonControl key)
-        {
-            Host.Press(key);
-            Host.Step();
-            Host.Release(key);
-            Host.Step();
         }
 
         // Steps until nothing is spoken or queued for half a second.
@@ -307,11 +280,6 @@ namespace Workshop.Tests
                 quietFrames = ActiveKey(flow) == string.Empty && WorkshopScene.Read<IList>(flow, "reactionQueue").Count == 0 ? quietFrames + 1 : 0;
             }
             Assert.Equal(30, quietFrames);
-        }
-
-        private static void Until(Func<bool> condition, float seconds)
-        {
-            for (int frame = 0; frame < seconds * 60f && !condition(); frame++) Host.Step();
         }
 
         // The lines that begin over the next seconds, in order.
@@ -330,14 +298,7 @@ namespace Workshop.Tests
             return spoken;
         }
 
-        private static TextMeshProUGUI Subtitles()
-        {
-            return WorkshopScene.Find<TextMeshProUGUI>("Workshop UI/Gameplay HUD/Dialogue Panel/Dialogue Subtitles");
-        }
-
         private static string ActiveKey(WorkshopGameFlow flow) => WorkshopScene.Read<string>(flow, "activeReactionKey") ?? string.Empty;
-
-        private static string State(WorkshopGameFlow flow) => WorkshopScene.Read<object>(flow, "state").ToString();
 
         private static string Face(WorkshopGameFlow flow) => WorkshopScene.Read<object>(flow, "currentFace").ToString();
     }

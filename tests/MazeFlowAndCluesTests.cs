@@ -3,7 +3,6 @@ using System.Linq;
 using CysaVik;
 using UnityEngine;
 using UnityEngine.InputSystem;
-using UnityEngine.UI;
 using Vesper;
 using Xunit;
 
@@ -15,7 +14,7 @@ namespace Workshop.Tests
         public void GravityMazeReleasesIntoTheTiltViewAndSolvesByTilting()
         {
             Host.Reset();
-            WorkshopGameFlow flow = StartPastTutorial();
+            WorkshopGameFlow flow = TestPlay.StartPastTutorial();
             GameObject cube = GameObject.Find("PIP Puzzle Cube");
             VesperLabyrinth maze = cube.GetComponent<VesperLabyrinth>();
             Transform board = CubeScene.Find(cube, "MazeAssembly"), ball = CubeScene.Find(cube, "D_Ball");
@@ -53,7 +52,7 @@ namespace Workshop.Tests
         public void SolvedPanelsOpenWithCluesUntilTheVaultIsReady()
         {
             Host.Reset();
-            WorkshopGameFlow flow = StartPastTutorial();
+            WorkshopGameFlow flow = TestPlay.StartPastTutorial();
             GameObject cube = GameObject.Find("PIP Puzzle Cube");
             VesperPressure pressure = cube.GetComponent<VesperPressure>();
             VesperVault vault = cube.GetComponent<VesperVault>();
@@ -99,7 +98,7 @@ namespace Workshop.Tests
         public void RightVaultCodeWinsOnlyOnceTheFinalTaskIsGiven()
         {
             Host.Reset();
-            WorkshopGameFlow flow = StartPastTutorial();
+            WorkshopGameFlow flow = TestPlay.StartPastTutorial();
             GameObject cube = GameObject.Find("PIP Puzzle Cube");
             VesperVault vault = cube.GetComponent<VesperVault>();
             int unlocks = 0, opened = 0;
@@ -115,22 +114,22 @@ namespace Workshop.Tests
             {
                 bool up = code[dial - 1] <= 5;
                 for (int step = 0; step < (up ? code[dial - 1] : 10 - code[dial - 1]); step++)
-                    ClickPart(cube, (up ? "VaultUp_" : "VaultDown_") + dial);
+                    TestPlay.ClickPart(cube, (up ? "VaultUp_" : "VaultDown_") + dial);
             }
-            ClickPart(cube, "VaultConfirm");
+            TestPlay.ClickPart(cube, "VaultConfirm");
             Listen(flow, 1f, heard);
             Assert.Equal(0, unlocks);
             Assert.False(WorkshopScene.Read<bool>(flow, "successStarted"));
 
             // Dial 6 off by one, all four panels solved and the final task given; stepping it back wins.
-            ClickPart(cube, "VaultDown_6");
+            TestPlay.ClickPart(cube, "VaultDown_6");
             cube.GetComponent<VesperRouting>().onSolved.Invoke();
             cube.GetComponent<VesperPressure>().onStabilized.Invoke();
             cube.GetComponent<VesperOptics>().onSolved.Invoke();
             cube.GetComponent<VesperLabyrinth>().onSolved.Invoke();
             UntilProgressionReady(flow, vault, heard);
             Assert.Equal(0, unlocks);
-            ClickPart(cube, "VaultUp_6");
+            TestPlay.ClickPart(cube, "VaultUp_6");
             Assert.Equal(1, unlocks);
             Assert.True(WorkshopScene.Read<bool>(flow, "successStarted"));
             Assert.Contains(WorkshopAudioCue.SuccessStinger, WorkshopScene.SoundingCues());
@@ -139,17 +138,6 @@ namespace Workshop.Tests
             Assert.Equal(1, opened);
             Assert.Contains("FINAL_OPEN", heard);
             Assert.Empty(Host.Exceptions);
-        }
-
-        // A fresh game started with Enter, its opening tutorial skipped once seated.
-        private static WorkshopGameFlow StartPastTutorial()
-        {
-            WorkshopGameFlow flow = WorkshopScene.Build();
-            Host.Step();
-            Host.Press(Keyboard.current.enterKey); Host.Step(); Host.Release(Keyboard.current.enterKey); Host.Step();
-            Host.Run(9.2f);
-            WorkshopScene.Click(WorkshopScene.Find<Button>("Workshop UI/Gameplay HUD/Dialogue Panel/SKIP TUTORIAL"));
-            return flow;
         }
 
         // Picks the cube up with a left click, then turns it with a right drag.
@@ -174,13 +162,6 @@ namespace Workshop.Tests
             Listen(flow, 3f, heard);
             Host.Release(Mouse.current.leftButton);
             Listen(flow, 0.5f, heard);
-        }
-
-        // Clicks a part of the cube through the main camera.
-        private static void ClickPart(GameObject cube, string name)
-        {
-            Vector2 point = CubeScene.ScreenPoint(Camera.main, CubeScene.Find(cube, name));
-            WorkshopScene.Drag(Mouse.current.leftButton, point, point);
         }
 
         private static void UntilProgressionReady(WorkshopGameFlow flow, VesperVault vault, List<string> heard)

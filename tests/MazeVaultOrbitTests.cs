@@ -22,7 +22,7 @@ namespace Workshop.Tests
             labyrinth.onSolved.AddListener(() => solved++);
             Host.Step();
 
-            Click(CubeScene.ScreenPoint(camera, CubeScene.Find(cube, "D_Release")));
+            TestPlay.Click(CubeScene.ScreenPoint(camera, CubeScene.Find(cube, "D_Release")));
             Assert.Equal(1, released);
             Assert.True(labyrinth.IsReleased);
 
@@ -55,7 +55,7 @@ namespace Workshop.Tests
             Transform ball = CubeScene.Find(cube, "D_Ball");
             Camera camera = CubeScene.FaceCamera(maze);
             Host.Step();
-            Click(CubeScene.ScreenPoint(camera, CubeScene.Find(cube, "D_Release")));
+            TestPlay.Click(CubeScene.ScreenPoint(camera, CubeScene.Find(cube, "D_Release")));
 
             // Downhill toward local -y: the wall's top face (y 0.12) holds the marble's centre at 0.14.
             Tilt(cube, Vector3.back);
@@ -96,9 +96,9 @@ namespace Workshop.Tests
             for (int dial = 0; dial < 6; dial++)
             {
                 Transform control = CubeScene.Find(cube, (steps[dial] > 0 ? "VaultUp_" : "VaultDown_") + (dial + 1));
-                for (int step = 0; step < System.Math.Abs(steps[dial]); step++) Click(CubeScene.ScreenPoint(camera, control));
+                for (int step = 0; step < System.Math.Abs(steps[dial]); step++) TestPlay.Click(CubeScene.ScreenPoint(camera, control));
             }
-            Click(CubeScene.ScreenPoint(camera, CubeScene.Find(cube, "VaultConfirm")));
+            TestPlay.Click(CubeScene.ScreenPoint(camera, CubeScene.Find(cube, "VaultConfirm")));
             Host.Run(2.5f);
 
             Assert.Equal(1, unlockStarted);
@@ -187,16 +187,6 @@ namespace Workshop.Tests
             Host.Step();
             Assert.Equal(4f, camera.transform.position.magnitude, 0.001f);
             Assert.Empty(Host.Exceptions);
-        }
-
-        static void Click(Vector2 point)
-        {
-            Host.MovePointer(point);
-            Host.Step();
-            Host.Press(Mouse.current.leftButton);
-            Host.Step();
-            Host.Release(Mouse.current.leftButton);
-            Host.Step();
         }
 
         // Tilts the cube so the maze face (world up at rest) slopes down toward the given world direction.

@@ -3,7 +3,6 @@ using CysaVik;
 using TMPro;
 using UnityEngine;
 using UnityEngine.InputSystem;
-using UnityEngine.InputSystem.Controls;
 using UnityEngine.UI;
 using Xunit;
 
@@ -21,7 +20,7 @@ namespace Workshop.Tests
             Host.Run(0.5f);
 
             Assert.True(flow.enabled);
-            Assert.Equal("Menu", State(flow));
+            Assert.Equal("Menu", TestPlay.State(flow));
             List<WorkshopAudioCue> cues = WorkshopScene.SoundingCues();
             Assert.Contains(WorkshopAudioCue.MenuOpen, cues);
             Assert.Contains(WorkshopAudioCue.MenuMusic, cues);
@@ -39,7 +38,7 @@ namespace Workshop.Tests
             WorkshopGameFlow flow = WorkshopScene.Build(f => PlayerPrefs.SetInt("CysaVik.ReducedMotion", 1));
             Host.Run(0.5f);
 
-            Assert.Equal("Menu", State(flow));
+            Assert.Equal("Menu", TestPlay.State(flow));
             Assert.Null(WorkshopScene.Read<object>(flow, "menuRoutine"));
             Assert.True(WorkshopScene.Find<Toggle>(Rail + "Reduced Motion Toggle").isOn);
             Assert.Empty(Host.Exceptions);
@@ -55,29 +54,29 @@ namespace Workshop.Tests
             WorkshopGameFlow flow = WorkshopScene.Build();
             Host.Run(0.5f);
             if (how == "start button") WorkshopScene.Click(WorkshopScene.Find<Button>(Rail + "Start Button"));
-            else Tap(how == "enter" ? Keyboard.current.enterKey : Keyboard.current.spaceKey);
+            else TestPlay.Tap(how == "enter" ? Keyboard.current.enterKey : Keyboard.current.spaceKey);
             Host.Step();
 
             Transform waking = GameObject.Find("Camera marks").transform.Find("Desk - waking");
-            Assert.Equal("Waking", State(flow));
+            Assert.Equal("Waking", TestPlay.State(flow));
             Assert.True(Vector3.Distance(Camera.main.transform.position, waking.position) < 0.05f);
             Assert.Equal(42f, Camera.main.fieldOfView);
             Assert.Contains(WorkshopAudioCue.MenuClose, WorkshopScene.SoundingCues());
-            Assert.Equal("Hey, do you hear me?", Subtitles().text);
+            Assert.Equal("Hey, do you hear me?", TestPlay.Subtitles().text);
 
             // No pause while waking: Escape, a lost focus and the hidden pause button do nothing.
             Host.Run(1f);
-            Tap(Keyboard.current.escapeKey);
+            TestPlay.Tap(Keyboard.current.escapeKey);
             Host.SetFocus(false);
             Host.SetFocus(true);
             Assert.False(WorkshopScene.Read<bool>(flow, "isPaused"));
             Assert.Throws<System.InvalidOperationException>(() => WorkshopScene.Click(WorkshopScene.Find<Button>("Workshop UI/Gameplay HUD/Pause Button")));
             Host.Run(1.5f);
-            Assert.Equal("Hello?", Subtitles().text);
+            Assert.Equal("Hello?", TestPlay.Subtitles().text);
 
             Host.Run(7f);
             Transform seated = GameObject.Find("Camera marks").transform.Find("Desk - seated");
-            Assert.Equal("Seated", State(flow));
+            Assert.Equal("Seated", TestPlay.State(flow));
             Assert.True(Vector3.Distance(Camera.main.transform.position, seated.position) < 0.05f);
             Assert.False(WorkshopScene.Read<bool>(flow, "isPaused"));
             Assert.Empty(Host.Exceptions);
@@ -89,18 +88,18 @@ namespace Workshop.Tests
             Host.Reset();
             WorkshopGameFlow flow = WorkshopScene.Build();
             Host.Run(0.5f);
-            Tap(Keyboard.current.enterKey);
+            TestPlay.Tap(Keyboard.current.enterKey);
             GameObject cube = GameObject.Find("PIP Puzzle Cube");
             const string Guide = "Workshop UI/Gameplay HUD/Tutorial Interaction Guide/";
 
-            Assert.True(RunUntil(() => Step(flow) == "Pickup" && Line(flow) == "WAKE_08", 40f));
+            Assert.True(TestPlay.RunUntil(() => Step(flow) == "Pickup" && Line(flow) == "WAKE_08", 40f));
             Vector2 centre = Camera.main.WorldToScreenPoint(Vector3.zero);
             WorkshopScene.Drag(Mouse.current.leftButton, centre, centre);
             Assert.Equal("PICKUP_01", Line(flow));
 
-            Assert.True(RunUntil(() => Step(flow) == "Calculator", 40f));
+            Assert.True(TestPlay.RunUntil(() => Step(flow) == "Calculator", 40f));
             Assert.Equal("TUTORIAL_CALCULATOR", Line(flow));
-            Assert.Equal("FaceFocused", State(flow));
+            Assert.Equal("FaceFocused", TestPlay.State(flow));
             foreach (string key in new[] { "Key_1", "Key_Add", "Key_2", "Key_Equals" })
             {
                 Vector2 point = CubeScene.ScreenPoint(Camera.main, CubeScene.Find(cube, key));
@@ -108,7 +107,7 @@ namespace Workshop.Tests
                 Host.Run(0.2f);
             }
 
-            Assert.True(RunUntil(() => Step(flow) == "Paper", 15f));
+            Assert.True(TestPlay.RunUntil(() => Step(flow) == "Paper", 15f));
             Assert.Equal("TUTORIAL_DRAW", Line(flow));
             Host.Step();
             Assert.Equal("DRAW", WorkshopScene.Find<TextMeshProUGUI>(Guide + "Left Caption").text);
@@ -122,19 +121,19 @@ namespace Workshop.Tests
             Host.Step();
             WorkshopScene.Click(finish);
 
-            Assert.True(RunUntil(() => Step(flow) == "Rotation", 20f));
+            Assert.True(TestPlay.RunUntil(() => Step(flow) == "Rotation", 20f));
             Assert.Equal("TUTORIAL_ROTATE", Line(flow));
             Host.Step();
             Assert.Equal("ROTATE", WorkshopScene.Find<TextMeshProUGUI>(Guide + "Right Caption").text);
             centre = Camera.main.WorldToScreenPoint(Vector3.zero);
             WorkshopScene.Drag(Mouse.current.rightButton, centre, centre + new Vector2(200f, 0f), 20);
 
-            Assert.True(RunUntil(() => !WorkshopScene.Read<bool>(flow, "openingTutorialActive"), 20f));
+            Assert.True(TestPlay.RunUntil(() => !WorkshopScene.Read<bool>(flow, "openingTutorialActive"), 20f));
             Assert.False(WorkshopScene.Read<bool>(flow, "timerRunning"));
-            Assert.True(RunUntil(() => WorkshopScene.Read<bool>(flow, "timerRunning"), 15f));
+            Assert.True(TestPlay.RunUntil(() => WorkshopScene.Read<bool>(flow, "timerRunning"), 15f));
             Assert.Equal("INTRO_08", Line(flow));
             Host.Step();
-            Assert.Equal("I estimate you've got about 15 minutes left.", Subtitles().text);
+            Assert.Equal("I estimate you've got about 15 minutes left.", TestPlay.Subtitles().text);
             Host.Run(1f);
             Assert.InRange(WorkshopScene.Read<float>(flow, "timeRemaining"), 898.5f, 899.5f);
             Assert.Empty(Host.Exceptions);
@@ -146,8 +145,8 @@ namespace Workshop.Tests
             Host.Reset();
             WorkshopGameFlow flow = WorkshopScene.Build(f => f.gameplaySeconds = 120f);
             Host.Run(0.5f);
-            Tap(Keyboard.current.enterKey);
-            Assert.True(RunUntil(() => State(flow) == "Seated", 12f));
+            TestPlay.Tap(Keyboard.current.enterKey);
+            Assert.True(TestPlay.RunUntil(() => TestPlay.State(flow) == "Seated", 12f));
             Host.Step();
             WorkshopScene.Click(WorkshopScene.Find<Button>("Workshop UI/Gameplay HUD/Dialogue Panel/SKIP TUTORIAL"));
 
@@ -158,7 +157,7 @@ namespace Workshop.Tests
             Host.Run(1f);
             Assert.InRange(WorkshopScene.Read<float>(flow, "timeRemaining"), 118.5f, 119.5f);
             Assert.False(WorkshopScene.Find<Button>("Workshop UI/Gameplay HUD/Dialogue Panel/SKIP TUTORIAL").gameObject.activeInHierarchy);
-            Assert.Equal("", Subtitles().text);
+            Assert.Equal("", TestPlay.Subtitles().text);
             Assert.Empty(Host.Exceptions);
         }
 
@@ -197,8 +196,8 @@ namespace Workshop.Tests
             Assert.Equal(1, PlayerPrefs.GetInt("CysaVik.ReducedMotion"));
 
             // Reduced motion shortens the wake: seated after about 5 s instead of 8.8 s.
-            Tap(Keyboard.current.enterKey);
-            Assert.True(RunUntil(() => State(flow) == "Seated", 6f));
+            TestPlay.Tap(Keyboard.current.enterKey);
+            Assert.True(TestPlay.RunUntil(() => TestPlay.State(flow) == "Seated", 6f));
             Assert.Empty(Host.Exceptions);
         }
 
@@ -241,37 +240,14 @@ namespace Workshop.Tests
             Assert.Equal(ends, reached);
             Assert.Equal(0f, screenPower);
 
-            Tap(Keyboard.current.enterKey);
+            TestPlay.Tap(Keyboard.current.enterKey);
             Assert.Equal(1f, ScreenPower("A_PixelScreen"));
             Assert.Empty(Host.Exceptions);
         }
 
-        private static string State(WorkshopGameFlow flow) => WorkshopScene.Read<object>(flow, "state").ToString();
-
         private static string Step(WorkshopGameFlow flow) => WorkshopScene.Read<object>(flow, "tutorialGuideStep").ToString();
 
         private static string Line(WorkshopGameFlow flow) => WorkshopScene.Read<string>(flow, "activeReactionKey");
-
-        // Steps frames until the condition holds, at most the given seconds of unscaled time.
-        private static bool RunUntil(System.Func<bool> condition, float seconds)
-        {
-            for (int frame = 0; frame < seconds * 60f; frame++)
-            {
-                if (condition()) return true;
-                Host.Step();
-            }
-            return condition();
-        }
-
-        private static TextMeshProUGUI Subtitles() => WorkshopScene.Find<TextMeshProUGUI>("Workshop UI/Gameplay HUD/Dialogue Panel/Dialogue Subtitles");
-
-        private static void Tap(KeyControl key)
-        {
-            Host.Press(key);
-            Host.Step();
-            Host.Release(key);
-            Host.Step();
-        }
 
         private static AudioSource MusicSource(WorkshopAudioCue cue)
         {

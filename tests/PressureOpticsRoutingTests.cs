@@ -210,7 +210,7 @@ namespace Workshop.Tests
             Host.Step();
 
             // All levers at rest is never a code.
-            Click(confirm);
+            TestPlay.Click(confirm);
             Assert.Equal(1, failed);
             Assert.Equal(0, routing.CompletedStages);
             Host.Run(1f);
@@ -223,7 +223,7 @@ namespace Workshop.Tests
                     if (((mask ^ target) & (1 << lever)) != 0)
                         PullLever(camera, panel, CubeScene.Find(cube, "LeverA_" + (lever + 1)), (mask & (1 << lever)) != 0);
                 mask = target;
-                Click(confirm);
+                TestPlay.Click(confirm);
                 Assert.Equal(stage, routing.CompletedStages);
                 Host.Run(1f);
             }
@@ -298,16 +298,6 @@ namespace Workshop.Tests
             Host.Step(Tick);
             Host.Release(Mouse.current.leftButton);
             Host.Step(Tick);
-        }
-
-        static void Click(Vector2 point)
-        {
-            Host.MovePointer(point);
-            Host.Step();
-            Host.Press(Mouse.current.leftButton);
-            Host.Step();
-            Host.Release(Mouse.current.leftButton);
-            Host.Step();
         }
 
         // Drags a lever's grip from its current tip to the other one, a little past it.
