@@ -11,11 +11,6 @@ namespace UnityEngine
 
         public int frequency { get; private set; }
 
-        public float length
-        {
-            get { return frequency > 0 ? (float)samples / frequency : 0f; }
-        }
-
         public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream)
         {
             return new AudioClip { name = name, samples = lengthSamples, frequency = frequency };

@@ -77,17 +77,17 @@ namespace UnityEngine
             this.order = order;
         }
 
-        public int order { get; }
+        internal int order { get; }
     }
 
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
     public sealed class RequireComponent : Attribute
     {
-        public Type m_Type0;
-        public Type m_Type1;
-        public Type m_Type2;
+        internal Type m_Type0;
+        internal Type m_Type1;
+        internal Type m_Type2;
 
-        public RequireComponent(Type requiredComponent)
+        internal RequireComponent(Type requiredComponent)
         {
             m_Type0 = requiredComponent;
         }

@@ -12,10 +12,6 @@ namespace UnityEngine
         private bool activeSelfState = true;
         private Transform ownTransform;
 
-        public GameObject() : this("New Game Object")
-        {
-        }
-
         public GameObject(string name) : this(name, new Type[0])
         {
         }
@@ -45,7 +41,7 @@ namespace UnityEngine
 
         public string tag { get; set; } = "Untagged";
 
-        public int layer { get; set; }
+        internal int layer { get; set; }
 
         public bool activeSelf
         {
@@ -60,11 +56,6 @@ namespace UnityEngine
                 Transform parent = ownTransform.parent;
                 return parent == null || parent.gameObject.activeInHierarchy;
             }
-        }
-
-        public GameObject gameObject
-        {
-            get { return this; }
         }
 
         public void SetActive(bool value)
@@ -113,7 +104,7 @@ namespace UnityEngine
             return (T)AddComponent(typeof(T));
         }
 
-        public Component AddComponent(Type componentType)
+        internal Component AddComponent(Type componentType)
         {
             foreach (RequireComponent require in componentType.GetCustomAttributes<RequireComponent>(true))
             {
@@ -143,7 +134,7 @@ namespace UnityEngine
             return default(T);
         }
 
-        public Component GetComponent(Type type)
+        internal Component GetComponent(Type type)
         {
             foreach (Component c in components)
             {
@@ -152,7 +143,7 @@ namespace UnityEngine
             return null;
         }
 
-        public T[] GetComponents<T>()
+        internal T[] GetComponents<T>()
         {
             List<T> result = new List<T>();
             foreach (Component c in components)

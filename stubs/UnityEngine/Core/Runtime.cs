@@ -13,7 +13,7 @@ namespace UnityEngine
         public static float unscaledTime { get; internal set; }
         public static float unscaledDeltaTime { get; internal set; }
         public static float fixedDeltaTime { get; set; } = 0.02f;
-        public static float fixedTime { get; internal set; }
+        internal static float fixedTime { get; set; }
         public static float timeScale { get; set; } = 1f;
         public static int frameCount { get; internal set; }
         public static float realtimeSinceStartup { get; internal set; }
@@ -32,11 +32,6 @@ namespace UnityEngine
             get { return false; }
         }
 
-        public static bool isPlaying
-        {
-            get { return true; }
-        }
-
         public static bool isFocused { get; internal set; } = true;
 
         public static void Quit()
@@ -47,17 +42,7 @@ namespace UnityEngine
 
     public static class Debug
     {
-        public static void Log(object message)
-        {
-            Console.WriteLine(message);
-        }
-
-        public static void Log(object message, Object context)
-        {
-            Console.WriteLine(message);
-        }
-
-        public static void LogWarning(object message)
+        internal static void LogWarning(object message)
         {
             Console.WriteLine("Warning: " + message);
         }
@@ -67,7 +52,7 @@ namespace UnityEngine
             LogWarning(message);
         }
 
-        public static void LogError(object message)
+        internal static void LogError(object message)
         {
             Console.WriteLine("Error: " + message);
             Host.Errors.Add(Convert.ToString(message));
@@ -78,7 +63,7 @@ namespace UnityEngine
             LogError(message);
         }
 
-        public static void LogException(Exception exception)
+        internal static void LogException(Exception exception)
         {
             Host.ReportException(exception);
         }
@@ -129,11 +114,6 @@ namespace UnityEngine
         public static void SetInt(string key, int value)
         {
             Values[key] = value.ToString(CultureInfo.InvariantCulture);
-        }
-
-        public static bool HasKey(string key)
-        {
-            return Values.ContainsKey(key);
         }
 
         public static void Save()

@@ -35,7 +35,7 @@ namespace UnityEngine
             set { SetParent(value, true); }
         }
 
-        public Transform root
+        internal Transform root
         {
             get { return parentTransform == null ? this : parentTransform.root; }
         }
@@ -71,12 +71,6 @@ namespace UnityEngine
         {
             get { return localScaleValue; }
             set { localScaleValue = value; }
-        }
-
-        public Vector3 localEulerAngles
-        {
-            get { return localRotationValue.eulerAngles; }
-            set { localRotationValue = Quaternion.Euler(value); }
         }
 
         public Vector3 position
@@ -176,28 +170,6 @@ namespace UnityEngine
             else localRotation = localRotationValue * Quaternion.AngleAxis(angle, axis);
         }
 
-        public void Rotate(Vector3 eulers, Space relativeTo = Space.Self)
-        {
-            Quaternion delta = Quaternion.Euler(eulers);
-            if (relativeTo == Space.World) rotation = delta * rotation;
-            else localRotation = localRotationValue * delta;
-        }
-
-        public void Translate(Vector3 translation, Space relativeTo = Space.Self)
-        {
-            position += relativeTo == Space.World ? translation : TransformDirection(translation);
-        }
-
-        public void LookAt(Vector3 worldPosition)
-        {
-            rotation = Quaternion.LookRotation(worldPosition - position);
-        }
-
-        public void SetParent(Transform parent)
-        {
-            SetParent(parent, true);
-        }
-
         public void SetParent(Transform newParent, bool worldPositionStays)
         {
             if (newParent == parentTransform) return;
@@ -260,11 +232,6 @@ namespace UnityEngine
                 if (t == parent) return true;
             }
             return false;
-        }
-
-        public int GetSiblingIndex()
-        {
-            return parentTransform == null ? Host.RootIndex(gameObject) : parentTransform.children.IndexOf(this);
         }
 
         public void SetAsFirstSibling()

@@ -203,7 +203,7 @@ namespace UnityEngine.InputSystem.Controls
 
 namespace UnityEngine.InputSystem.UI
 {
-    public class InputSystemUIInputModule : MonoBehaviour
+    internal class InputSystemUIInputModule : MonoBehaviour
     {
     }
 }

@@ -7,20 +7,16 @@ namespace UnityEngine
         public const float Infinity = float.PositiveInfinity;
         public const float Deg2Rad = PI / 180f;
         public const float Rad2Deg = 180f / PI;
-        public static readonly float Epsilon = float.Epsilon;
+        internal static readonly float Epsilon = float.Epsilon;
 
         public static float Sin(float f) => System.MathF.Sin(f);
         public static float Cos(float f) => System.MathF.Cos(f);
         public static float Tan(float f) => System.MathF.Tan(f);
         public static float Asin(float f) => System.MathF.Asin(f);
-        public static float Acos(float f) => System.MathF.Acos(f);
-        public static float Atan(float f) => System.MathF.Atan(f);
         public static float Atan2(float y, float x) => System.MathF.Atan2(y, x);
         public static float Sqrt(float f) => System.MathF.Sqrt(f);
         public static float Pow(float f, float p) => System.MathF.Pow(f, p);
         public static float Exp(float power) => System.MathF.Exp(power);
-        public static float Log(float f) => System.MathF.Log(f);
-        public static float Log(float f, float p) => System.MathF.Log(f, p);
         public static float Abs(float f) => System.MathF.Abs(f);
         public static int Abs(int value) => System.Math.Abs(value);
         public static float Min(float a, float b) => a < b ? a : b;
@@ -28,26 +24,11 @@ namespace UnityEngine
         public static float Max(float a, float b) => a > b ? a : b;
         public static int Max(int a, int b) => a > b ? a : b;
         public static float Sign(float f) => f >= 0f ? 1f : -1f;
-        public static float Ceil(float f) => System.MathF.Ceiling(f);
-        public static float Floor(float f) => System.MathF.Floor(f);
+        internal static float Floor(float f) => System.MathF.Floor(f);
         public static float Round(float f) => System.MathF.Round(f);
         public static int CeilToInt(float f) => (int)System.MathF.Ceiling(f);
         public static int FloorToInt(float f) => (int)System.MathF.Floor(f);
         public static int RoundToInt(float f) => (int)System.MathF.Round(f);
-
-        public static float Min(params float[] values)
-        {
-            if (values.Length == 0)
-            {
-                return 0f;
-            }
-            float m = values[0];
-            for (int i = 1; i < values.Length; i++)
-            {
-                m = Min(m, values[i]);
-            }
-            return m;
-        }
 
         public static float Max(params float[] values)
         {
@@ -67,10 +48,10 @@ namespace UnityEngine
         public static int Clamp(int value, int min, int max) => value < min ? min : value > max ? max : value;
         public static float Clamp01(float value) => Clamp(value, 0f, 1f);
         public static float Lerp(float a, float b, float t) => a + (b - a) * Clamp01(t);
-        public static float LerpUnclamped(float a, float b, float t) => a + (b - a) * t;
+        internal static float LerpUnclamped(float a, float b, float t) => a + (b - a) * t;
         public static float InverseLerp(float a, float b, float value) => a != b ? Clamp01((value - a) / (b - a)) : 0f;
 
-        public static bool Approximately(float a, float b)
+        internal static bool Approximately(float a, float b)
         {
             return Abs(b - a) < Max(0.000001f * Max(Abs(a), Abs(b)), Epsilon * 8f);
         }
@@ -94,16 +75,6 @@ namespace UnityEngine
         public static float MoveTowards(float current, float target, float maxDelta)
         {
             return Abs(target - current) <= maxDelta ? target : current + Sign(target - current) * maxDelta;
-        }
-
-        public static float MoveTowardsAngle(float current, float target, float maxDelta)
-        {
-            float delta = DeltaAngle(current, target);
-            if (-maxDelta < delta && delta < maxDelta)
-            {
-                return target;
-            }
-            return MoveTowards(current, current + delta, maxDelta);
         }
 
         public static float SmoothStep(float from, float to, float t)

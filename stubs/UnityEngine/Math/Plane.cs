@@ -14,27 +14,7 @@ namespace UnityEngine
             distanceValue = -Vector3.Dot(normalValue, inPoint);
         }
 
-        public Plane(Vector3 inNormal, float d)
-        {
-            normalValue = inNormal.normalized;
-            distanceValue = d;
-        }
-
-        public Vector3 normal
-        {
-            get => normalValue;
-            set => normalValue = value;
-        }
-
-        public float distance
-        {
-            get => distanceValue;
-            set => distanceValue = value;
-        }
-
-        public float GetDistanceToPoint(Vector3 point) => Vector3.Dot(normalValue, point) + distanceValue;
-
-        public Vector3 ClosestPointOnPlane(Vector3 point) => point - normalValue * GetDistanceToPoint(point);
+        internal float GetDistanceToPoint(Vector3 point) => Vector3.Dot(normalValue, point) + distanceValue;
 
         public bool Raycast(Ray ray, out float enter)
         {

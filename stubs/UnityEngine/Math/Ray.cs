@@ -6,7 +6,7 @@ namespace UnityEngine
         private Vector3 originValue;
         private Vector3 directionValue;
 
-        public Ray(Vector3 origin, Vector3 direction)
+        internal Ray(Vector3 origin, Vector3 direction)
         {
             originValue = origin;
             directionValue = direction.normalized;

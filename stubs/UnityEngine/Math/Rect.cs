@@ -18,25 +18,17 @@ namespace UnityEngine
             heightValue = height;
         }
 
-        public Rect(Vector2 position, Vector2 size)
-        {
-            xMinValue = position.x;
-            yMinValue = position.y;
-            widthValue = size.x;
-            heightValue = size.y;
-        }
-
-        public static Rect zero => new Rect(0f, 0f, 0f, 0f);
+        internal static Rect zero => new Rect(0f, 0f, 0f, 0f);
 
         public static Rect MinMaxRect(float xmin, float ymin, float xmax, float ymax) => new Rect(xmin, ymin, xmax - xmin, ymax - ymin);
 
-        public float x
+        internal float x
         {
             get => xMinValue;
             set => xMinValue = value;
         }
 
-        public float y
+        internal float y
         {
             get => yMinValue;
             set => yMinValue = value;
@@ -52,26 +44,6 @@ namespace UnityEngine
         {
             get => heightValue;
             set => heightValue = value;
-        }
-
-        public Vector2 position
-        {
-            get => new Vector2(xMinValue, yMinValue);
-            set
-            {
-                xMinValue = value.x;
-                yMinValue = value.y;
-            }
-        }
-
-        public Vector2 size
-        {
-            get => new Vector2(widthValue, heightValue);
-            set
-            {
-                widthValue = value.x;
-                heightValue = value.y;
-            }
         }
 
         public Vector2 center
@@ -118,29 +90,7 @@ namespace UnityEngine
             set => heightValue = value - yMinValue;
         }
 
-        public Vector2 min
-        {
-            get => new Vector2(xMin, yMin);
-            set
-            {
-                xMin = value.x;
-                yMin = value.y;
-            }
-        }
-
-        public Vector2 max
-        {
-            get => new Vector2(xMax, yMax);
-            set
-            {
-                xMax = value.x;
-                yMax = value.y;
-            }
-        }
-
         public bool Contains(Vector2 point) => point.x >= xMin && point.x < xMax && point.y >= yMin && point.y < yMax;
-        public bool Contains(Vector3 point) => point.x >= xMin && point.x < xMax && point.y >= yMin && point.y < yMax;
-        public bool Overlaps(Rect other) => other.xMax > xMin && other.xMin < xMax && other.yMax > yMin && other.yMin < yMax;
 
         public override string ToString()
         {

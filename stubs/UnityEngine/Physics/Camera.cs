@@ -17,7 +17,6 @@ namespace UnityEngine
 
         public float fieldOfView { get; set; } = 60f;
         public float nearClipPlane { get; set; } = 0.3f;
-        public float farClipPlane { get; set; } = 1000f;
         public bool orthographic { get; set; }
         public float orthographicSize { get; set; } = 5f;
         public RenderTexture targetTexture { get; set; }
@@ -58,9 +57,6 @@ namespace UnityEngine
             }
         }
 
-        public int pixelWidth => Mathf.RoundToInt(pixelRect.width);
-        public int pixelHeight => Mathf.RoundToInt(pixelRect.height);
-
         public float aspect
         {
             get
@@ -70,11 +66,6 @@ namespace UnityEngine
                 return rect.height > 0f ? rect.width / rect.height : 1f;
             }
             set { aspectOverride = value; }
-        }
-
-        public void ResetAspect()
-        {
-            aspectOverride = -1f;
         }
 
         private Vector2 HalfExtentsAt(float depth)

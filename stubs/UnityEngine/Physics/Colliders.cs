@@ -3,7 +3,7 @@ namespace UnityEngine
 {
     public class Collider : Component
     {
-        public bool enabled { get; set; } = true;
+        internal bool enabled { get; set; } = true;
         public bool isTrigger { get; set; }
         public Bounds bounds => WorldBounds();
 
@@ -111,7 +111,7 @@ namespace UnityEngine
 
     public class SphereCollider : Collider
     {
-        public Vector3 center { get; set; } = Vector3.zero;
+        internal Vector3 center { get; set; } = Vector3.zero;
         public float radius { get; set; } = 0.5f;
 
         private float WorldRadius()
@@ -142,10 +142,10 @@ namespace UnityEngine
 
     public class CapsuleCollider : Collider
     {
-        public Vector3 center { get; set; } = Vector3.zero;
+        internal Vector3 center { get; set; } = Vector3.zero;
         public float radius { get; set; } = 0.5f;
         public float height { get; set; } = 2f;
-        public int direction { get; set; } = 1;
+        internal int direction { get; set; } = 1;
 
         private void Segment(out Vector3 start, out Vector3 end, out float worldRadius)
         {

@@ -24,6 +24,5 @@ namespace UnityEngine
         public float intensity { get; set; } = 1f;
         public float range { get; set; } = 10f;
         public LightShadows shadows { get; set; } = LightShadows.None;
-        public float spotAngle { get; set; } = 30f;
     }
 }

@@ -24,10 +24,8 @@ namespace UnityEngine
         }
 
         public Collider collider => hitCollider;
-        public Vector3 point => hitPoint;
-        public Vector3 normal => hitNormal;
         public float distance => hitDistance;
-        public Rigidbody rigidbody => hitCollider != null ? hitCollider.GetComponentInParent<Rigidbody>() : null;
+        internal Rigidbody rigidbody => hitCollider != null ? hitCollider.GetComponentInParent<Rigidbody>() : null;
 
         public Transform transform
         {
@@ -43,7 +41,6 @@ namespace UnityEngine
     public static class Physics
     {
         public const int DefaultRaycastLayers = -5;
-        public const int AllLayers = -1;
 
         public static Vector3 gravity { get; set; } = new Vector3(0f, -9.81f, 0f);
 
@@ -72,16 +69,6 @@ namespace UnityEngine
                 found = true;
             }
             return found;
-        }
-
-        public static bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance)
-        {
-            return Raycast(ray, out hitInfo, maxDistance, DefaultRaycastLayers, QueryTriggerInteraction.UseGlobal);
-        }
-
-        public static bool Raycast(Ray ray, out RaycastHit hitInfo)
-        {
-            return Raycast(ray, out hitInfo, Mathf.Infinity, DefaultRaycastLayers, QueryTriggerInteraction.UseGlobal);
         }
 
         public static int RaycastNonAlloc(Ray ray, RaycastHit[] results, float maxDistance, int layerMask, QueryTriggerInteraction queryTriggerInteraction)

@@ -43,7 +43,7 @@ namespace UnityEngine
 
     public sealed class Font : Object
     {
-        public Font()
+        internal Font()
         {
         }
     }
@@ -63,7 +63,7 @@ namespace UnityEngine
 
         public bool overrideSorting { get; set; }
 
-        public Camera worldCamera { get; set; }
+        internal Camera worldCamera { get; set; }
 
         public float scaleFactor
         {
@@ -71,12 +71,12 @@ namespace UnityEngine
             set { scale = value; }
         }
 
-        public bool isRootCanvas
+        internal bool isRootCanvas
         {
             get { return ParentCanvas() == null; }
         }
 
-        public Canvas rootCanvas
+        internal Canvas rootCanvas
         {
             get
             {

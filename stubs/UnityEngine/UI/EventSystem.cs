@@ -40,16 +40,6 @@ namespace UnityEngine.EventSystems
     {
         private bool usedFlag;
 
-        public virtual bool used
-        {
-            get { return usedFlag; }
-        }
-
-        public virtual void Use()
-        {
-            usedFlag = true;
-        }
-
         public virtual void Reset()
         {
             usedFlag = false;
@@ -60,7 +50,7 @@ namespace UnityEngine.EventSystems
     {
         internal readonly EventSystem eventSystem;
 
-        public BaseEventData(EventSystem eventSystem)
+        internal BaseEventData(EventSystem eventSystem)
         {
             this.eventSystem = eventSystem;
         }
@@ -92,17 +82,17 @@ namespace UnityEngine.EventSystems
 
         public Vector2 position { get; set; }
 
-        public Vector2 delta { get; set; }
+        internal Vector2 delta { get; set; }
 
         public InputButton button { get; set; }
 
-        public RaycastResult pointerCurrentRaycast { get; set; }
+        internal RaycastResult pointerCurrentRaycast { get; set; }
 
-        public GameObject pointerEnter { get; set; }
+        internal GameObject pointerEnter { get; set; }
 
-        public GameObject pointerPress { get; set; }
+        internal GameObject pointerPress { get; set; }
 
-        public int clickCount { get; set; }
+        internal int clickCount { get; set; }
     }
 
     public struct RaycastResult
@@ -110,9 +100,9 @@ namespace UnityEngine.EventSystems
         public GameObject gameObject { get; set; }
 
         public BaseRaycaster module;
-        public float distance;
-        public int index;
-        public Vector2 screenPosition;
+        internal float distance;
+        internal int index;
+        internal Vector2 screenPosition;
     }
 
     public abstract class BaseRaycaster : MonoBehaviour

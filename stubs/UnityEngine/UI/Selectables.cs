@@ -13,15 +13,15 @@ namespace UnityEngine.UI
 
         public Color pressedColor { get; set; }
 
-        public Color selectedColor { get; set; }
+        internal Color selectedColor { get; set; }
 
-        public Color disabledColor { get; set; }
+        internal Color disabledColor { get; set; }
 
-        public float colorMultiplier { get; set; }
+        internal float colorMultiplier { get; set; }
 
         public float fadeDuration { get; set; }
 
-        public static ColorBlock defaultColorBlock
+        internal static ColorBlock defaultColorBlock
         {
             get
             {
@@ -237,31 +237,13 @@ namespace UnityEngine.UI
             set { handle = value; UpdateVisuals(); }
         }
 
-        public float minValue
-        {
-            get { return minimum; }
-            set { minimum = value; Set(current, true); UpdateVisuals(); }
-        }
-
-        public float maxValue
-        {
-            get { return maximum; }
-            set { maximum = value; Set(current, true); UpdateVisuals(); }
-        }
-
-        public bool wholeNumbers
-        {
-            get { return whole; }
-            set { whole = value; Set(current, true); UpdateVisuals(); }
-        }
-
         public float value
         {
             get { return whole ? Mathf.Round(current) : current; }
             set { Set(value, true); }
         }
 
-        public float normalizedValue
+        internal float normalizedValue
         {
             get { return minimum == maximum ? 0f : Mathf.InverseLerp(minimum, maximum, value); }
             set { this.value = Mathf.Lerp(minimum, maximum, value); }

@@ -40,7 +40,7 @@ namespace TMPro
 
     public class TMP_FontAsset : ScriptableObject
     {
-        public Material material;
+        internal Material material;
     }
 
     public class TMP_Settings : ScriptableObject

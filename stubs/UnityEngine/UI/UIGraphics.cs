@@ -14,7 +14,7 @@ namespace UnityEngine.UI
             get { return transform as RectTransform; }
         }
 
-        public Canvas canvas
+        internal Canvas canvas
         {
             get
             {

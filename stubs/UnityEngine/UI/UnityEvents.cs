@@ -22,11 +22,6 @@ namespace UnityEngine.Events
             calls.RemoveAll(c => c.Equals(call));
         }
 
-        public void Clear()
-        {
-            calls.Clear();
-        }
-
         public TCall[] Snapshot()
         {
             return calls.ToArray();
@@ -52,11 +47,6 @@ namespace UnityEngine.Events
             listeners.Remove(call);
         }
 
-        public void RemoveAllListeners()
-        {
-            listeners.Clear();
-        }
-
         public void Invoke()
         {
             foreach (UnityAction call in listeners.Snapshot()) call();
@@ -68,7 +58,7 @@ namespace UnityEngine.Events
     {
         private readonly ListenerList<UnityAction<T0>> listeners = new ListenerList<UnityAction<T0>>();
 
-        public UnityEvent()
+        internal UnityEvent()
         {
         }
 
@@ -77,17 +67,7 @@ namespace UnityEngine.Events
             listeners.Add(call);
         }
 
-        public void RemoveListener(UnityAction<T0> call)
-        {
-            listeners.Remove(call);
-        }
-
-        public void RemoveAllListeners()
-        {
-            listeners.Clear();
-        }
-
-        public void Invoke(T0 arg0)
+        internal void Invoke(T0 arg0)
         {
             foreach (UnityAction<T0> call in listeners.Snapshot()) call(arg0);
         }
