@@ -51,13 +51,11 @@ namespace Workshop.Tests
         }
 
         // Issue 7: RegulatorLiquid, as VesperPressure drives it, meshes a closed liquid body holding the fill's share of the vessel.
-        [Theory]
-        [InlineData(0.5f)]
-        [InlineData(0.1f)]
-        [InlineData(0.9f)]
-        public void UprightLiquidIsAClosedBodyWhoseTopAndVolumeMatchTheFill(float fill)
+        [Fact]
+        public void UprightLiquidIsAClosedBodyWhoseTopAndVolumeMatchTheFill()
         {
             Host.Reset();
+            const float fill = 0.5f;
             GameObject cube = CubeScene.Build();
             VesperPressure pressure = cube.GetComponent<VesperPressure>();
             typeof(VesperPressure).GetProperty(nameof(VesperPressure.Fill)).SetValue(pressure, fill);

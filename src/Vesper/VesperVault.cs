@@ -258,7 +258,7 @@ namespace Vesper
             digits[position]=(digits[position]+sign+10)%10;
             target[position]+=sign*36f;
             touchedDialMask |= 1 << position;
-            // A match unlocks at once, so a wrong-entry check only arms after all six dials have
+            // A match confirms at once, so a wrong-entry check only arms after all six dials have
             // been stepped without matching.
             if (DigitsMatchCode()) { attemptPending=false; touchedDialMask=0; Confirm(); }
             else if (touchedDialMask == (1 << digits.Length) - 1) { attemptPending=true; wrongAttemptIdle=0f; }
