@@ -178,7 +178,6 @@ namespace Vesper
                 Mathf.CeilToInt(deltaTime / MinimumSubstepTime)), 1, MaximumSubsteps);
             var dt = deltaTime / steps;
             var impact = 0.0f;
-            var from = position;
             var reached = false;
             for (var step = 0; step < steps && !reached; step++)
             {
@@ -200,7 +199,7 @@ namespace Vesper
                 impact = Mathf.Max(impact, ContainOnFloor());
                 reached = position.x >= exit.min.x && position.x <= exit.max.x && position.y >= exit.min.y && position.y <= exit.max.y;
             }
-            PlaceBall(from);
+            ball.position = maze.TransformPoint(FromFrame(position));
             if (reached) Solve();
             return impact * worldPerLocal;
         }
@@ -254,17 +253,6 @@ namespace Vesper
             if (into >= 0.0f) return 0.0f;
             velocity -= outward * ((1.0f + Restitution) * into);
             return -into;
-        }
-
-        /// <summary>Moves the marble to its frame position and turns it by the distance rolled.</summary>
-        private void PlaceBall(Vector3 from)
-        {
-            var world = maze.TransformPoint(FromFrame(position));
-            var moved = world - maze.TransformPoint(FromFrame(from));
-            ball.position = world;
-            var axis = Vector3.Cross(maze.TransformDirection(FromFrame(new Vector3(0.0f, 0.0f, 1.0f))), moved);
-            if (axis.sqrMagnitude > 1e-12f)
-                ball.Rotate(axis.normalized, moved.magnitude / (radius * worldPerLocal) * Mathf.Rad2Deg, Space.World);
         }
 
         private void Solve()
