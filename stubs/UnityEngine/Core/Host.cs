@@ -225,11 +225,6 @@ namespace UnityEngine
             roots.Remove(go);
         }
 
-        internal static int RootIndex(GameObject go)
-        {
-            return roots.IndexOf(go);
-        }
-
         internal static void MoveRoot(GameObject go, bool first)
         {
             roots.Remove(go);
