@@ -51,6 +51,7 @@ namespace UnityEngine
             Screen.width = 1920;
             Screen.height = 1080;
             Application.isFocused = true;
+            Random.InitState(0);
             AudioListener.volume = 1f;
             AudioListener.pause = false;
             PlayerPrefs.Reload();

@@ -5,6 +5,8 @@ namespace UnityEngine
     {
         private static System.Random generator = new System.Random();
 
+        internal static void InitState(int seed) => generator = new System.Random(seed);
+
         public static float value => generator.Next(0x1000001) / (float)0x1000000;
 
         public static float Range(float minInclusive, float maxInclusive) => minInclusive + (maxInclusive - minInclusive) * value;
