@@ -158,6 +158,11 @@ namespace Workshop.Tests
             Assert.InRange(WorkshopScene.Read<float>(flow, "timeRemaining"), 118.5f, 119.5f);
             Assert.False(WorkshopScene.Find<Button>("Workshop UI/Gameplay HUD/Dialogue Panel/SKIP TUTORIAL").gameObject.activeInHierarchy);
             Assert.Equal("", TestPlay.Subtitles().text);
+
+            // The first pickup after the skip brings no tutorial step back.
+            Vector2 cube = Camera.main.WorldToScreenPoint(Vector3.zero);
+            WorkshopScene.Drag(Mouse.current.leftButton, cube, cube);
+            Assert.False(TestPlay.RunUntil(() => Line(flow) == "TUTORIAL_CALCULATOR" || Step(flow) != "None", 30f));
             Assert.Empty(Host.Exceptions);
         }
 
