@@ -7,7 +7,7 @@ namespace Workshop.Tests
 {
     public class MazeVaultOrbitTests
     {
-        // J10: a click on RELEASE frees the marble; tilting the cube rolls it along the tilt to the exit.
+        // J10/J11: a click on RELEASE frees the marble; tilting the cube rolls it along the tilt to the exit, and panel D opens.
         [Fact]
         public void MazeReleaseRollAndSolve()
         {
@@ -16,6 +16,8 @@ namespace Workshop.Tests
             VesperLabyrinth labyrinth = cube.GetComponent<VesperLabyrinth>();
             Transform maze = CubeScene.Find(cube, "MazeAssembly");
             Transform ball = CubeScene.Find(cube, "D_Ball");
+            Transform hinge = CubeScene.Find(cube, "D_RegisterHinge");
+            Quaternion hingeRest = hinge.localRotation;
             Camera camera = CubeScene.FaceCamera(maze);
             int released = 0, solved = 0;
             labyrinth.onReleased.AddListener(() => released++);
@@ -41,6 +43,9 @@ namespace Workshop.Tests
             Assert.Equal(1, solved);
             Assert.True(labyrinth.IsSolved);
             Assert.True(maze.InverseTransformPoint(ball.position).x <= -0.3f);
+            // The panel swings 106° outward: its floor-facing side (local -y) turns to the face normal (+z).
+            Assert.Equal(106f, Quaternion.Angle(hingeRest, hinge.localRotation), 0.5f);
+            Assert.True((hinge.localRotation * Vector3.down).z > 0.9f);
             Assert.Empty(Host.Exceptions);
         }
 

@@ -9,10 +9,10 @@ namespace Vesper
     /// <summary>
     /// Gravity maze on the "MazeAssembly" face. Under that face it needs D_Release (the release
     /// button), D_Ball (the marble), D_Floor and D_Glass (the floor and the glass cover; the
-    /// floor-to-glass direction is the face normal), D_Exit (the goal) and any number of walls
-    /// named D_Wall… . The extents of the walls, exit, floor and glass come from their
-    /// BoxCollider, or else their mesh bounds; the marble's radius from its SphereCollider, or
-    /// else its renderer bounds.
+    /// floor-to-glass direction is the face normal), D_Exit (the goal), D_RegisterHinge (the
+    /// panel that opens once the maze is solved) and any number of walls named D_Wall… . The
+    /// extents of the walls, exit, floor and glass come from their BoxCollider, or else their
+    /// mesh bounds; the marble's radius from its SphereCollider, or else its renderer bounds.
     /// </summary>
     [DisallowMultipleComponent]
     public sealed class VesperLabyrinth : MonoBehaviour
@@ -34,10 +34,12 @@ namespace Vesper
         private const float RollingStartSpeed = 0.02f, RollingStopSpeed = 0.01f;
         private const string RollingLoopKeyPrefix = "vesper-maze-ball-roll-";
         private const float RollingLoopFadeDuration = 0.2f;
+        private const float HatchOpenDuration = 0.72f;
+        private const float HatchOpenAngle = 106.0f;
 
         private readonly PointerRaycastBuffer pointerRaycastBuffer = new PointerRaycastBuffer();
         private readonly List<Bounds> walls = new List<Bounds>();
-        private Transform maze, ball, release;
+        private Transform maze, ball, release, hinge;
         private Collider releaseHit;
         /// <summary>
         /// The maze frame: u and v are the face's local axes spanning the floor, w the local axis
@@ -47,7 +49,9 @@ namespace Vesper
         private Vector3 u, v, w;
         private float side;
         private Bounds floor, exit;
-        private float radius, lowest, highest, worldPerLocal;
+        private float radius, lowest, highest, worldPerLocal, hatchOpenElapsed;
+        private Vector3 hingeAxis;
+        private Quaternion hingeRest;
         private Vector3 position, velocity;
         private bool contact, held, dragged, rollingAudioActive;
         private Vector2 start;
@@ -74,7 +78,7 @@ namespace Vesper
                     if (t.name.StartsWith("D_Wall", System.StringComparison.Ordinal)) wallParts.Add(t);
                 }
             if (maze == null || !named.TryGetValue("D_Ball", out ball) || !named.TryGetValue("D_Release", out release)
-                || !named.ContainsKey("D_Floor") || !named.ContainsKey("D_Glass") || !named.ContainsKey("D_Exit"))
+                || !named.TryGetValue("D_RegisterHinge", out hinge) || !named.ContainsKey("D_Floor") || !named.ContainsKey("D_Glass") || !named.ContainsKey("D_Exit"))
             {
                 Debug.LogError("Place VesperLabyrinth on the cube containing the MazeAssembly with its D_ parts.", this);
                 enabled = false;
@@ -89,6 +93,12 @@ namespace Vesper
             u = Axis(normalAxis + 1); v = Axis(normalAxis + 2); w = Axis(normalAxis);
             side = Vector3.Dot(thickness, w) < 0.0f ? -1.0f : 1.0f;
             worldPerLocal = maze.TransformVector(u).magnitude;
+            // The hatch hinges about the axis perpendicular to both the face normal and the
+            // hinge-to-floor direction, expressed in the hinge parent's space, so it opens outward.
+            var normal = maze.TransformDirection(w * side).normalized;
+            var hingeToFloor = Vector3.ProjectOnPlane(named["D_Floor"].position - hinge.position, normal).normalized;
+            hingeAxis = hinge.parent.InverseTransformDirection(Vector3.Cross(hingeToFloor, normal)).normalized;
+            hingeRest = hinge.localRotation;
 
             var sphere = ball.GetComponent<SphereCollider>();
             var ballRenderer = ball.GetComponent<Renderer>();
@@ -163,6 +173,14 @@ namespace Vesper
             if (IsRunning && !IsSimulationPaused) impact = Simulate(Mathf.Min(Time.deltaTime, MaximumFrameTime));
             if (impact >= WallImpactSpeed) PlayAudio(WorkshopAudioCue.MazeBallWallImpact, ball.position, Mathf.Clamp01(impact / FullImpactSpeed));
             UpdateRollingAudio();
+            if (IsSolved) AnimateHatch(Time.deltaTime);
+        }
+
+        private void AnimateHatch(float deltaTime)
+        {
+            hatchOpenElapsed = Mathf.Min(HatchOpenDuration, hatchOpenElapsed + deltaTime);
+            var angle = HatchOpenAngle * Mathf.SmoothStep(0.0f, 1.0f, hatchOpenElapsed / HatchOpenDuration);
+            hinge.localRotation = Quaternion.AngleAxis(angle, hingeAxis) * hingeRest;
         }
 
         /// <summary>Advances the marble and returns the hardest wall impact speed of the frame.</summary>

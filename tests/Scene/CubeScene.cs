@@ -85,7 +85,8 @@ namespace Workshop.Tests
                 Shape("C_Hit" + (i + 1), optical, new Vector3(0.1f - 0.1f * i, 0.3f, 0.01f), Vector3.one * 0.04f);
             Shape("C_SignalCoil", optical, new Vector3(-0.3f, 0.3f, 0.01f), new Vector3(0.06f, 0.06f, 0.02f));
 
-            // Gravity maze (VesperLabyrinth.Awake, the flow's tilt view): floor, glass, marble, one wall, exit, RELEASE.
+            // Gravity maze (VesperLabyrinth.Awake, the flow's tilt view): floor, glass, marble, one wall, exit, RELEASE, panel hinge.
+            Node("D_RegisterHinge", maze, new Vector3(0f, 0.42f, 0.02f));
             Shape("D_Floor", maze, new Vector3(0f, 0.05f, 0.005f), new Vector3(0.8f, 0.7f, 0.01f));
             Shape("D_Glass", maze, new Vector3(0f, 0.05f, 0.06f), new Vector3(0.8f, 0.7f, 0.005f));
             Shape("D_Ball", maze, new Vector3(-0.3f, 0.3f, 0.03f), Vector3.one * 0.04f);
