@@ -206,6 +206,9 @@ namespace Workshop.Tests
             Assert.Equal(Readout("…" + "56789012+12345678901234", "1"), Readout("1234567890123+56789012+12345678901234", "1"));
             Assert.Equal(21, TopLitRow(Readout("", "14")));
             Assert.Equal(14, TopLitRow(Readout("", "Check expression")));
+            // 13 characters no longer fit at double height: drawn whole at single height, C first.
+            Assert.Equal(14, TopLitRow(Readout("", "Close bracket")));
+            Assert.Equal(152 - 13 * 6, LeftLitColumn(Readout("", "Close bracket")));
             Assert.Empty(Host.Exceptions);
         }
 
@@ -334,6 +337,11 @@ namespace Workshop.Tests
         private static float CentreX(Color32[] pixels)
         {
             return (float)Enumerable.Range(0, pixels.Length).Where(i => pixels[i].a > 0).Average(i => i % 160);
+        }
+
+        private static int LeftLitColumn(Color32[] pixels)
+        {
+            return Enumerable.Range(0, pixels.Length).Where(i => pixels[i].a > 0).Min(i => i % 160);
         }
 
         private static int TopLitRow(Color32[] pixels)

@@ -11,9 +11,9 @@ namespace Workshop.Tests
 {
     public class InspectionAndDialogueTests
     {
-        // J4: a left click picks the cube up (Inspecting) and focuses the face toward the seat;
-        // a right-drag turns it and the release snaps to the nearest face; Escape steps back to
-        // the desk, and pauses once seated.
+        // J4: a left click picks the cube up (Inspecting) and focuses the face toward the seat,
+        // where Pip's gaze (J19) follows the viewer; a right-drag turns it and the release snaps
+        // to the nearest face; Escape steps back to the desk, and pauses once seated.
         [Fact]
         public void InspectingTheCubeTurnsItSnapsToAFaceAndEscapeStepsBack()
         {
@@ -26,6 +26,9 @@ namespace Workshop.Tests
             Host.Run(1.2f);
             Assert.Equal("FaceFocused", TestPlay.State(flow));
             Assert.Equal("Calculator", Face(flow));
+            // Facing the calculator head-on, Pip's eyes turn only as far as the screen sits off the face's centre.
+            Vector2 gaze = WorkshopScene.Read<Vector2>(CubeScene.Find(cube.gameObject, "PIP_PixelScreen").GetComponent<PipPixelScreen>(), "gazeTarget");
+            Assert.True(Mathf.Abs(gaze.x) < 0.6f && Mathf.Abs(gaze.y) < 0.6f);
 
             centre = CubeCentre();
             Quaternion before = cube.rotation;
@@ -77,8 +80,8 @@ namespace Workshop.Tests
         }
 
         // RequestContextHint: each face in view has its own hint branch. The calculator has none,
-        // optics hints while its target rests, and the sanctum helps only once every panel is
-        // solved and the final task has been told.
+        // optics hints while its target rests, the maze once its released marble is paused, and
+        // the sanctum helps only once every panel is solved and the final task has been told.
         [Fact]
         public void HintsFollowTheFaceInViewAndTheSanctumWaitsForTheFinalTask()
         {
@@ -93,7 +96,16 @@ namespace Workshop.Tests
             Assert.Equal("OpticalIndex", Face(flow));
             Assert.Equal("OPTICS_HINT", HintFor(flow));
 
-            TurnCube(new Vector2(0f, 360f));
+            // The maze hints once released and stepped out of the tilt view, its marble paused.
+            TurnCube(new Vector2(0f, -360f));
+            Assert.Equal("GravityMaze", Face(flow));
+            TestPlay.ClickPart(cube, "D_Release");
+            Host.Run(1f);
+            Assert.Equal("MazeTilting", TestPlay.State(flow));
+            TestPlay.Tap(Keyboard.current.escapeKey);
+            Assert.Equal("MAZE_STUCK", HintFor(flow));
+
+            TurnCube(new Vector2(0f, 720f));
             Assert.Equal("Sanctum", Face(flow));
             Assert.Null(HintFor(flow));
 

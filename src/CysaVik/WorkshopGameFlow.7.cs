@@ -344,7 +344,7 @@ public sealed partial class WorkshopGameFlow : MonoBehaviour
                 {
                     break;
                 }
-                if (maze != null && maze.IsReleased && !maze.IsSolved && !maze.IsSimulationPaused)
+                if (maze != null && maze.IsReleased && !maze.IsSolved && maze.IsSimulationPaused)
                 {
                     QueueDialogueCue(
                         "MAZE_STUCK",

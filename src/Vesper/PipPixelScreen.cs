@@ -427,9 +427,9 @@ namespace Vesper
             // With the face layout on, the expression line moves up to row 27.
             int valueY = faceLayoutEnabled ? 27 : 32;
             Text(expression, DisplaySafeInset, valueY, 1);
-            // Answers of 13 characters or fewer draw at double scale, right-aligned at column 152,
+            // Answers of 12 characters or fewer draw at double scale, right-aligned at column 152,
             // and never further left than the safe inset.
-            int answerScale = result.Length <= 13 ? 2 : 1;
+            int answerScale = result.Length <= 12 ? 2 : 1;
             Text(result, Mathf.Max(DisplaySafeInset, 152 - result.Length * GlyphAdvance * answerScale),
                 DisplaySafeInset, answerScale);
             End();

@@ -41,7 +41,9 @@ namespace Workshop.Tests
             Node("ScreenCenter", calculator, new Vector3(0.25f, 0.32f, 0.01f));
             Node("ScreenFacing", calculator, new Vector3(0.25f, 0.32f, 0.11f));
             // Pip's screen on the calculator face: the flow (Frame/PIP_PixelScreen) and VesperCalculator's display.
-            Transform pipScreen = OnFace(Shape("PIP_PixelScreen", frame, Vector3.zero, new Vector3(0.34f, 0.12f, 0.01f)), calculator, new Vector3(0.25f, 0.32f, 0.005f));
+            // Its local y points outward, as the flow's gaze (UpdatePipGaze) reads it.
+            Transform pipScreen = OnFace(Shape("PIP_PixelScreen", frame, Vector3.zero, new Vector3(0.34f, 0.01f, 0.12f)), calculator, new Vector3(0.25f, 0.32f, 0.005f));
+            pipScreen.rotation = calculator.rotation * Quaternion.Euler(90f, 0f, 0f);
             pipScreen.gameObject.AddComponent<PipPixelScreen>();
             // Paper beside the keypad: the flow binds OpticalAssembly/PAPER but uses it on the calculator face; VesperWritingPaper.
             GameObject paper = new GameObject("PAPER");
