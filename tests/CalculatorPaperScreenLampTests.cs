@@ -235,8 +235,7 @@ namespace Workshop.Tests
             driver.bulbRenderer.sharedMaterial = bulbMaterial;
             lamp.SetActive(true);
 
-            // The first scheduled dip comes 2.1 s after enabling, with the flicker cue. (Its
-            // age starts at 0, so the lamp also dips silently in the first 0.36 s; skipped here.)
+            // The first dip comes 2.1 s after enabling, with the flicker cue, and none before it.
             Host.Run(0.5f);
             Assert.Equal(2f, driver.practical.intensity);
             StepUntilDimmed(driver, 3f);

@@ -49,6 +49,17 @@ namespace Workshop.Tests
             Assert.Equal("PowerRouting", Face(flow));
             Vector3 towardCamera = (Camera.main.transform.position - cube.position).normalized;
             Assert.True(Vector3.Dot(CubeScene.Find(cube.gameObject, "PuzzleA").transform.forward, towardCamera) > 0.99f);
+            // The focused fit keeps the cube's top corners inside the framing margin above its lifted centre.
+            Renderer frame = CubeScene.Find(cube.gameObject, "Frame").GetComponent<Renderer>();
+            float highest = float.NegativeInfinity;
+            for (int corner = 0; corner < 8; corner++)
+            {
+                Vector3 sign = new Vector3((corner & 1) == 0 ? -1 : 1, (corner & 2) == 0 ? -1 : 1, (corner & 4) == 0 ? -1 : 1);
+                Vector3 local = frame.localBounds.center + Vector3.Scale(frame.localBounds.extents, sign);
+                Vector3 seen = Camera.main.transform.InverseTransformPoint(frame.transform.TransformPoint(local));
+                highest = Mathf.Max(highest, seen.y / seen.z);
+            }
+            Assert.InRange(highest, 0f, Mathf.Tan(Camera.main.fieldOfView * 0.5f * Mathf.Deg2Rad) * flow.inspectionViewportFill + 0.001f);
 
             TestPlay.Tap(Keyboard.current.escapeKey);
             Assert.Equal("Seated", TestPlay.State(flow));

@@ -153,11 +153,12 @@ namespace Workshop.Tests
             Assert.Empty(Host.Exceptions);
         }
 
-        // J4 (component): right-drag turns the cube, release snaps to the nearest face, scroll zooms within 1.03–4.
+        // J4 (component): right-drag turns the cube with one turn cue, release snaps to the nearest face, scroll zooms within 1.03–4.
         [Fact]
         public void OrbitDragSnapAndZoom()
         {
             Host.Reset();
+            WorkshopScene.Audio();
             GameObject cube = CubeScene.Build();
             VesperCubeOrbit orbit = cube.GetComponent<VesperCubeOrbit>();
             Camera camera = CubeScene.FaceCamera(CubeScene.Find(cube, "VesperCalculator"));
@@ -174,6 +175,8 @@ namespace Workshop.Tests
                 Host.Step();
             }
             Assert.True(Quaternion.Angle(Quaternion.identity, cube.transform.rotation) > 30f);
+            // The turn cue sounds once for the whole drag.
+            Assert.Single(WorkshopScene.SoundingCues(), CysaVik.WorkshopAudioCue.CubeFaceTurn);
             Host.Release(Mouse.current.rightButton);
             Host.Run(1f);
 

@@ -627,9 +627,9 @@ namespace CysaVik
                 if (inherentGraphic == null)
                 {
                     // With no target graphic, the Graphic on the control itself is used, then one
-                    // on a child. The ?? is correct here because GetComponent returns true null
-                    // when nothing is found.
-                    inherentGraphic = selectable.GetComponent<Graphic>() ?? selectable.GetComponentInChildren<Graphic>(true);
+                    // on a child. Unity's == is used, since GetComponent can return a fake null.
+                    inherentGraphic = selectable.GetComponent<Graphic>();
+                    if (inherentGraphic == null) inherentGraphic = selectable.GetComponentInChildren<Graphic>(true);
                 }
 
                 // Sliders also pass their background, fill and handle graphics so every visible

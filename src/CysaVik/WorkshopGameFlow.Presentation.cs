@@ -282,12 +282,12 @@ namespace CysaVik
             float fill = Mathf.Clamp(inspectionViewportFill, 0.55f, 0.9f);
             float halfHeight = tanHalfVertical * fill;
             float halfWidth = halfHeight * Mathf.Max(0.1f, mainCamera.aspect);
-            // The vertical limits are asymmetric: the view centre is lifted by
-            // HeldViewportCenterOffset, so the top edge gets fill + offset and the bottom edge
-            // fill - offset of the half-height tangent. Each term below is the camera distance at
-            // which one corner just touches that edge.
-            float halfHeightPixelCenter = tanHalfVertical * (fill + HeldViewportCenterOffset);
-            float halfHeightPixelEdge = tanHalfVertical * (fill - HeldViewportCenterOffset);
+            // The vertical limits are asymmetric: the cube centre is lifted by
+            // HeldViewportCenterOffset, so above it the top edge is fill - offset and below it the
+            // bottom edge fill + offset of the half-height tangent away. Each term below is the
+            // camera distance at which one corner just touches that edge.
+            float halfHeightPixelCenter = tanHalfVertical * (fill - HeldViewportCenterOffset);
+            float halfHeightPixelEdge = tanHalfVertical * (fill + HeldViewportCenterOffset);
             float nearPlane = mainCamera.nearClipPlane + Mathf.Max(0f, heldNearClipPadding);
             float distance = 0f;
             Quaternion relativeRotation = Quaternion.Inverse(cameraRotation) * rotation;
@@ -299,8 +299,8 @@ namespace CysaVik
                 // corners requires, and is never below zero.
                 distance = Mathf.Max(distance, nearPlane - rotatedOffset.z,
                     Mathf.Abs(rotatedOffset.x) / halfWidth - rotatedOffset.z,
-                    (rotatedOffset.y - halfHeightPixelCenter * rotatedOffset.z) / halfHeight,
-                    (-rotatedOffset.y - halfHeightPixelEdge * rotatedOffset.z) / halfHeight);
+                    (rotatedOffset.y - halfHeight * rotatedOffset.z) / halfHeightPixelCenter,
+                    (-rotatedOffset.y - halfHeight * rotatedOffset.z) / halfHeightPixelEdge);
             }
             return distance;
         }
@@ -398,9 +398,7 @@ namespace CysaVik
             float fill = Mathf.Clamp(inspectionViewportFill, 0.55f, 0.9f);
             float halfHeight = tanHalfVertical * fill;
             float halfWidth = halfHeight * Mathf.Max(0.1f, mainCamera.aspect);
-            // The edge factors are swapped here compared with GetCoreFitDistance, with halfHeight
-            // and the offset factors in the opposite roles, so this fit does not give the same
-            // distance for the same offsets.
+            // The same edge factors as GetCoreFitDistance, for any list of offsets.
             float halfHeightPixelCenter = tanHalfVertical * (fill - HeldViewportCenterOffset);
             float halfHeightPixelEdge = tanHalfVertical * (fill + HeldViewportCenterOffset);
             float nearPlane = mainCamera.nearClipPlane + Mathf.Max(0f, heldNearClipPadding);

@@ -32,8 +32,9 @@ namespace Haven
             nominal = practical.intensity;
             time = 0f;
             // The first flicker comes 2.1 seconds after enabling, before the noise-driven gaps
-            // take over.
+            // take over; until then the dip window is already past.
             nextDip = 2.1f;
+            age = 0.36f;
             block = new MaterialPropertyBlock();
             // bulbMaterialSlot must index an existing shared material. An out-of-range slot throws
             // here.

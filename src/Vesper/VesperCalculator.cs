@@ -60,7 +60,7 @@ namespace Vesper
             foreach(var pair in keys){Transform key=pair.Value;rest.Add(pair.Key,key.localPosition);keyPositionVelocities.Add(pair.Key,Vector3.zero);keyPulseEnds.Add(pair.Key,0);CacheKeyVisuals(pair.Key,key);if(key.GetComponent<Collider>()==null){Bounds b=key.GetComponent<MeshFilter>().sharedMesh.bounds;BoxCollider c=key.gameObject.AddComponent<BoxCollider>();c.center=b.center;c.size=b.size;}}
             // Refresh dereferences display, so a PIP_PixelScreen child must exist; the component
             // is added when it is absent.
-            foreach (var t in GetComponentsInChildren<Transform>(true)) if (t.name == "PIP_PixelScreen") display = t.GetComponent<PipPixelScreen>() ?? t.gameObject.AddComponent<PipPixelScreen>();
+            foreach (var t in GetComponentsInChildren<Transform>(true)) if (t.name == "PIP_PixelScreen") { display = t.GetComponent<PipPixelScreen>(); if (display == null) display = t.gameObject.AddComponent<PipPixelScreen>(); }
             Refresh();
         }
 
@@ -174,7 +174,7 @@ namespace Vesper
                 // per second, floored at 0.01 for degenerate layouts.
                 pair.Value.localPosition=Vector3.SmoothDamp(pair.Value.localPosition,target,ref velocity,down?KeyPressEaseIn:KeyReleaseEaseOut,Mathf.Max(pitch*40,0.01f),Time.unscaledDeltaTime);
                 keyPositionVelocities[pair.Key]=velocity;
-                Color glowColor=glowing?(keyPulseColors.TryGetValue(pair.Key, out Color pulseColor)?pulseColor:KeyGlowColor):KeyHoverColor;
+                Color glowColor=glowing?(pulse>0&&keyPulseColors.TryGetValue(pair.Key, out Color pulseColor)?pulseColor:KeyGlowColor):KeyHoverColor;
                 ApplyKeyVisuals(pair.Key,glowColor,glowStrength);
             }
         }

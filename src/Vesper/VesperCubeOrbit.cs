@@ -109,8 +109,8 @@ namespace Vesper
             if(leftHeld||(maze!=null&&maze.IsReleased&&!maze.IsSolved)||(pressure!=null&&pressure.IsDragging)||(writingPaper!=null&&writingPaper.IsWriting)){CancelPointer();return;}
             if(nowPressed){pressed=true;dragging=false;start=last=p;goal=transform.rotation;}
             // Within 6 px a right press stays a click; after that, rotation follows. The swipe cue
-            // is played again on every frame past the threshold.
-            if(pressed){var travel=p-start;if(travel.sqrMagnitude>=DragThresholdPixels*DragThresholdPixels){dragging=true;PlaySwipeAudio();}}
+            // plays once, when the drag starts.
+            if(pressed&&!dragging){var travel=p-start;if(travel.sqrMagnitude>=DragThresholdPixels*DragThresholdPixels){dragging=true;PlaySwipeAudio();}}
             if(pressed&&dragging)Rotate(p-last,camera);last=p;
             // Releasing any right press snaps to the nearest face. If the release event was missed
             // while the button is up, the press is cancelled instead.

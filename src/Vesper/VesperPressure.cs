@@ -170,8 +170,8 @@ namespace Vesper
             // This finds the lowest corner of the liquid mesh bounds along up, relative to its
             // pivot, by checking all 8 corners of the box.
             for (var i = 0; i < 8; i++) { var local = Vector3.Scale(bounds.extents, new Vector3((i & 1) == 0 ? -1 : 1, (i & 2) == 0 ? -1 : 1, (i & 4) == 0 ? -1 : 1)); var world = mesh.transform.TransformPoint(bounds.center + local); min = Mathf.Min(min, Vector3.Dot(world - mesh.transform.position, up)); }
-            // The liquid is moved so its lowest point sits 0.133 dial radii above the original
-            // pivot.
+            // The pivot is moved to 0.133 dial radii above that lowest point, so the runtime
+            // liquid (0.133 radii either side of its pivot) rests on the mesh's original bottom.
             mesh.transform.position += up * (min + .133f * scaleRadius);
             liquid = new RegulatorLiquid(mesh, side, up, right, scaleRadius);
             sector = new Mesh { name = "Variable pressure band" };

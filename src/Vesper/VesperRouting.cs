@@ -158,7 +158,7 @@ namespace Vesper
             var bounds = test.GetComponent<MeshFilter>().sharedMesh.bounds;
             button.center = bounds.center; button.size = bounds.size;
             commands.Add(button, ConfirmCommand);
-            var screen = named["A_PixelScreen"]; display = screen.GetComponent<PipPixelScreen>() ?? screen.gameObject.AddComponent<PipPixelScreen>();
+            var screen = named["A_PixelScreen"]; display = screen.GetComponent<PipPixelScreen>(); if (display == null) display = screen.gameObject.AddComponent<PipPixelScreen>();
             // Passing -1 excludes no code, because codes are always 1 to 6.
             BeginAttempt(-1);
         }

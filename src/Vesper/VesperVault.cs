@@ -501,7 +501,7 @@ namespace Vesper
             if (hovered != null && hovered != previousHovered) PlayAudio(WorkshopAudioCue.CubeInteractableHover);
             // The cap sinks as soon as it is pressed. A press that misses every cap leaves held
             // null.
-            if(pressing) { held=Hit(position); down=position; cancelled=false; if(held!=null) held.localPosition=restPositions[held]-buttonNormal*keyTravel; }
+            if(pressing) { ReleaseCap(); held=Hit(position); down=position; cancelled=false; if(held!=null) held.localPosition=restPositions[held]-buttonNormal*keyTravel; }
             if(held==null) return;
             // Dragging 6 pixels or more (36 squared) cancels the click.
             if((position-down).sqrMagnitude>=36) cancelled=true;
@@ -552,7 +552,8 @@ namespace Vesper
             {
                 Renderer[] renderers = entry.Value;
                 for (int index = 0; index < renderers.Length; index++)
-                    if (renderers[index] != null) renderers[index].SetPropertyBlock(null);
+                    if (renderers[index] != null)
+                        for (int slot = 0; slot < renderers[index].sharedMaterials.Length; slot++) renderers[index].SetPropertyBlock(null, slot);
             }
         }
 

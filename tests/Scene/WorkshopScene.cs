@@ -142,16 +142,8 @@ namespace Workshop.Tests
             // PointerOverInterface and the UI clicks: the event system.
             new GameObject("EventSystem", typeof(EventSystem));
 
-            // The audio manager, its clips assigned before its Awake as the scene holds them; it
-            // wakes before the flow, whose Awake applies the master volume through it.
-            GameObject audio = new GameObject("Workshop Audio");
-            audio.SetActive(false);
-            WorkshopAudioManager manager = audio.AddComponent<WorkshopAudioManager>();
-            foreach (FieldInfo field in typeof(WorkshopAudioManager).GetFields(BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public))
-            {
-                if (field.FieldType == typeof(AudioClip)) field.SetValue(manager, AudioClip.Create(field.Name, 44100, 1, 44100, false));
-            }
-            audio.SetActive(true);
+            // The audio manager wakes before the flow, whose Awake applies the master volume through it.
+            Audio();
 
             // The flow last, then the debug panel that finds it (WorkshopEndingDebugControls.Awake).
             GameObject flowObject = new GameObject("Workshop Game Flow");
@@ -213,6 +205,20 @@ namespace Workshop.Tests
         public static void Write(object target, string field, object value)
         {
             FieldOf(target, field).SetValue(target is Type ? null : target, value);
+        }
+
+        // The audio manager, its clips assigned before its Awake as the scene holds them.
+        public static WorkshopAudioManager Audio()
+        {
+            GameObject audio = new GameObject("Workshop Audio");
+            audio.SetActive(false);
+            WorkshopAudioManager manager = audio.AddComponent<WorkshopAudioManager>();
+            foreach (FieldInfo field in typeof(WorkshopAudioManager).GetFields(BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public))
+            {
+                if (field.FieldType == typeof(AudioClip)) field.SetValue(manager, AudioClip.Create(field.Name, 44100, 1, 44100, false));
+            }
+            audio.SetActive(true);
+            return manager;
         }
 
         // The cues on the audio manager's busy voices: one-shots still playing, loops and music.
